@@ -39,6 +39,13 @@ namespace BlightedHeart
         public static ConfigEntry<bool> EnableWaveAnnouncement;
         public static ConfigEntry<MessageHud.MessageType> WaveAnnouncementLocation;
         public static ConfigEntry<float> MagicDamageMultiplier;
+        public static ConfigEntry<bool> UseBlightedFaction;
+        public static ConfigEntry<int> SubBossLevel;
+        public static ConfigEntry<float> SubBossDamageMultiplier;
+        public static ConfigEntry<float> SubBossGearDropChance;
+        public static ConfigEntry<bool> AllowRefinementForgeUpgrades;
+        public static ConfigEntry<bool> EnableAlteTecExport;
+        public static ConfigEntry<float> AlteTecExportIntervalSeconds;
 
         public static void SetupConfig(BlightedHeartPlugin plugin)
         {
@@ -69,6 +76,48 @@ namespace BlightedHeart
             // scales pure damage.
             MagicDamageMultiplier = plugin.Config.Bind("General", "Magic Damage Multiplier", 0.25f, new ConfigDescription(
                 "Damage multiplier for elemental/magic damage (Fire, Frost, Lightning, Poison, Spirit, Pure) against the Blighted Heart.",
+                null,
+                new ConfigurationManagerAttributes { IsAdminOnly = true }
+            ));
+
+            UseBlightedFaction = plugin.Config.Bind("General", "Use Blighted Faction", true, new ConfigDescription(
+                "Summoned creatures join the Blighted faction, hostile to every other faction but training dummies.",
+                null,
+                new ConfigurationManagerAttributes { IsAdminOnly = true }
+            ));
+
+            SubBossLevel = plugin.Config.Bind("General", "Sub-Boss Level", 3, new ConfigDescription(
+                "Level (stars + 1) given to each spawned sub-boss.",
+                null,
+                new ConfigurationManagerAttributes { IsAdminOnly = true }
+            ));
+
+            SubBossDamageMultiplier = plugin.Config.Bind("General", "Sub-Boss Damage Multiplier", 1f, new ConfigDescription(
+                "Damage factor of sub-boss attacks, capped per biome by the weapon's base hit.",
+                null,
+                new ConfigurationManagerAttributes { IsAdminOnly = true }
+            ));
+
+            SubBossGearDropChance = plugin.Config.Bind("General", "Sub-Boss Gear Drop Chance", 0.25f, new ConfigDescription(
+                "Chance (0 to 1) that a dying sub-boss drops one piece of its biome's Blighted gear.",
+                null,
+                new ConfigurationManagerAttributes { IsAdminOnly = true }
+            ));
+
+            AllowRefinementForgeUpgrades = plugin.Config.Bind("General", "Allow Refinement Forge Upgrades", false, new ConfigDescription(
+                "Carry the base item's upgrader materials over into the Blighted recipes.",
+                null,
+                new ConfigurationManagerAttributes { IsAdminOnly = true }
+            ));
+
+            EnableAlteTecExport = plugin.Config.Bind("General", "Enable AlteTec Export", true, new ConfigDescription(
+                "On a server, periodically write the Heart state and history to BlightedHeart/altetec_blightedheart.json.",
+                null,
+                new ConfigurationManagerAttributes { IsAdminOnly = true }
+            ));
+
+            AlteTecExportIntervalSeconds = plugin.Config.Bind("General", "AlteTec Export Interval Seconds", 60f, new ConfigDescription(
+                "Seconds between two exports; never less than 15.",
                 null,
                 new ConfigurationManagerAttributes { IsAdminOnly = true }
             ));
@@ -197,23 +246,27 @@ namespace BlightedHeart
         /// </summary>
         private readonly Harmony _harmony = new Harmony(PluginGUID);
         public static bool IsWackyDBInstalled = false;
+        public static BlightedHeartPlugin Instance;
 
         private void Awake()
         {
+            Instance = this;
             BlightedConfigManager.SetupConfig(this);
+            BlightedLocalization.Setup();
 
             // Looked up by GUID after config setup. Only this flag is stored; other code reads it
             // to change item handling.
-            IsWackyDBInstalled = BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey("WackyMole.WackysDatabase");
+            IsWackyDBInstalled = PluginLookup.IsLoaded("WackyMole.WackysDatabase");
             if (IsWackyDBInstalled)
             {
                 Jotunn.Logger.LogInfo("Wacky's Database detected! Enabling WackyDB compatibility mode for Blighted items.");
             }
 
-            // Both handlers run when vanilla prefabs are ready, because cloning "TheHive" needs
-            // the game's assets loaded.
+            // The handlers run when vanilla prefabs are ready, because cloning "TheHive" and the
+            // sub-boss donors needs the game's assets loaded.
             PrefabManager.OnVanillaPrefabsAvailable += SetupBlightedHeartPrefab;
             PrefabManager.OnVanillaPrefabsAvailable += BlightedItemsManager.Setup;
+            PrefabManager.OnVanillaPrefabsAvailable += BlightedSubBosses.Setup;
             // Patches are applied after config binding, so the damage prefix sees a bound
             // multiplier in normal startup.
             _harmony.PatchAll();

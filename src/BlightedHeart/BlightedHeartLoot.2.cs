@@ -10,7 +10,7 @@ namespace BlightedHeart
     // ============================================================
     
     [HarmonyPatch(typeof(Character), "OnDeath")]
-    public static class BlightedHeartLoot
+    public static partial class BlightedHeartLoot
     {
         /// <summary>
         /// Runs before the death is processed, so the AI component and position are still readable.

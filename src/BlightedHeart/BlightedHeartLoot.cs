@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace BlightedHeart
 {
-    public static class BlightedHeartLoot
+    public static partial class BlightedHeartLoot
     {
         /// <summary>
         /// A summon is anything flagged by the Heart or carrying a nonzero sub-boss biome.

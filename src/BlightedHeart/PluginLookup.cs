@@ -14,7 +14,7 @@ namespace BlightedHeart
         /// Never throws. Exact-GUID first, then a case-insensitive pass as a
         /// fallback.
         /// </summary>
-        public static bool TryFind(string guid, out PluginInfo info)
+        public static bool TryFind(string guid, out BepInEx.PluginInfo info)
         {
             info = null;
             if (string.IsNullOrEmpty(guid))

@@ -1,0 +1,213 @@
+// Stand-in for the game's screen parts and text: MessageHud (centre and corner messages),
+// DamageText (damage numbers), Hud (the HUD root), InventoryGui (the crafting tabs) and
+// Localization. Nothing is drawn: each keeps what it showed so tests can read what a player sees.
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using System.Text;
+using UnityEngine;
+using UnityEngine.UI;
+
+public class MessageHud : MonoBehaviour
+{
+    public enum MessageType
+    {
+        TopLeft = 1,
+        Center = 2,
+    }
+
+    public class Shown
+    {
+        public MessageType m_type;
+        public string m_text;
+        public override string ToString() => m_type + ": " + m_text;
+    }
+
+    private static MessageHud m_instance;
+    public static MessageHud instance => m_instance;
+
+    /// <summary>Every message shown, localized, oldest first.</summary>
+    public List<Shown> m_shown = new List<Shown>();
+
+    public string GetLastMessage() => m_shown.Count > 0 ? m_shown[m_shown.Count - 1].m_text : null;
+
+    protected void Awake()
+    {
+        m_instance = this;
+    }
+
+    protected void OnDestroy()
+    {
+        if (m_instance == this) m_instance = null;
+    }
+
+    /// <summary>Localizes the text for the selected language and shows it.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null)
+    {
+        string shown = Localization.instance.Localize(text ?? "");
+        if (amount > 1) shown += " x" + amount;
+        m_shown.Add(new Shown { m_type = type, m_text = shown });
+    }
+}
+
+public class DamageText : MonoBehaviour
+{
+    public enum TextType
+    {
+        Normal,
+        Resistant,
+        Weak,
+        Immune,
+        Heal,
+        TooHard,
+        Blocked,
+        Bonus,
+    }
+
+    public class Shown
+    {
+        public TextType m_type;
+        public Vector3 m_pos;
+        public float m_damage;
+        public bool m_player;
+    }
+
+    public static DamageText instance { get; private set; }
+
+    /// <summary>Every number shown, oldest first.</summary>
+    public List<Shown> m_shown = new List<Shown>();
+
+    protected void Awake()
+    {
+        instance = this;
+    }
+
+    protected void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    public void ShowText(TextType type, Vector3 pos, float dmg, bool player = false)
+    {
+        m_shown.Add(new Shown { m_type = type, m_pos = pos, m_damage = dmg, m_player = player });
+    }
+}
+
+/// <summary>The HUD: a root object holding a Text that carries the game's font.</summary>
+public class Hud : MonoBehaviour
+{
+    public static Hud instance { get; private set; }
+
+    public GameObject m_rootObject;
+
+    protected void Awake()
+    {
+        instance = this;
+        m_rootObject = new GameObject("hudroot");
+        m_rootObject.transform.SetParent(transform, false);
+        GameObject label = new GameObject("HealthText");
+        label.transform.SetParent(m_rootObject.transform, false);
+        Text text = label.AddComponent<Text>();
+        text.font = new Font { name = "AveriaSerifLibre-Bold" };
+        text.fontSize = 18;
+    }
+
+    protected void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+}
+
+/// <summary>The crafting window; OnTabCraftPressed / OnTabUpgradePressed pick the tab.</summary>
+public class InventoryGui : MonoBehaviour
+{
+    public static InventoryGui instance { get; private set; }
+
+    private bool m_upgradeTab;
+
+    protected void Awake()
+    {
+        instance = this;
+    }
+
+    protected void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    public void OnTabCraftPressed() => m_upgradeTab = false;
+    public void OnTabUpgradePressed() => m_upgradeTab = true;
+    public bool InCraftTab() => !m_upgradeTab;
+    public bool InUpgradeTab() => m_upgradeTab;
+}
+
+/// <summary>
+/// Text in the selected language. Each $token is looked up in what Jotunn registered for the
+/// selected language, then for English, then in the game's own English words (the content's
+/// names); an unknown token comes back as [token]. Then $1, $2, ... are replaced by the words.
+/// </summary>
+public class Localization
+{
+    public static Localization m_instance;
+
+    public static Localization instance
+    {
+        get
+        {
+            if (m_instance == null) m_instance = new Localization();
+            return m_instance;
+        }
+    }
+
+    /// <summary>The game's own English words, token without '$' to text.</summary>
+    internal static readonly Dictionary<string, string> s_gameWords = new Dictionary<string, string>();
+
+    private string m_language = "English";
+
+    public string GetSelectedLanguage() => m_language;
+
+    public void SetLanguage(string language) => m_language = string.IsNullOrEmpty(language) ? "English" : language;
+
+    public string Localize(string text) => Localize(text, Array.Empty<string>());
+
+    public string Localize(string text, params string[] words)
+    {
+        if (text == null) return null;
+        StringBuilder sb = new StringBuilder();
+        int i = 0;
+        while (i < text.Length)
+        {
+            // A token is '$' followed by a letter or '_', then letters, digits and '_'.
+            if (text[i] == '$' && i + 1 < text.Length && (char.IsLetter(text[i + 1]) || text[i + 1] == '_'))
+            {
+                int end = i + 1;
+                while (end < text.Length && (char.IsLetterOrDigit(text[end]) || text[end] == '_')) end++;
+                sb.Append(Translate(text.Substring(i + 1, end - i - 1)));
+                i = end;
+            }
+            else
+            {
+                sb.Append(text[i]);
+                i++;
+            }
+        }
+        string result = sb.ToString();
+        if (words != null)
+            for (int w = 0; w < words.Length; w++)
+                result = result.Replace("$" + (w + 1), words[w]);
+        return result;
+    }
+
+    private string Translate(string token)
+    {
+        Jotunn.Managers.LocalizationManager jotunn = Jotunn.Managers.LocalizationManager.Instance;
+        if (jotunn != null)
+        {
+            if (jotunn.TryTranslate(m_language, token, out string text)) return text;
+            if (m_language != "English" && jotunn.TryTranslate("English", token, out text)) return text;
+        }
+        if (s_gameWords.TryGetValue(token, out string word)) return word;
+        return "[" + token + "]";
+    }
+}
