@@ -308,16 +308,21 @@ public class Player : Humanoid
         }
     }
 
+    /// <summary>A recipe learnt for the first time is announced as an unlock.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddKnownRecipe(Recipe recipe)
     {
-        m_knownRecipes.Add(recipe.m_item.m_itemData.m_shared.m_name);
+        string name = recipe.m_item.m_itemData.m_shared.m_name;
+        if (m_knownRecipes.Add(name) && MessageHud.instance != null)
+            MessageHud.instance.QueueUnlockMsg(null, "$msg_newrecipe", name);
     }
 
+    /// <summary>An item seen for the first time is announced as an unlock.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddKnownItem(ItemDrop.ItemData item)
     {
-        m_knownMaterial.Add(item.m_shared.m_name);
+        if (m_knownMaterial.Add(item.m_shared.m_name) && MessageHud.instance != null)
+            MessageHud.instance.QueueUnlockMsg(null, "$msg_newitem", item.m_shared.m_name);
     }
 }
 

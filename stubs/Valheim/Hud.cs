@@ -1,4 +1,4 @@
-// Stand-in for the game's screen parts and text: MessageHud (centre and corner messages),
+// Stand-in for the game's screen parts and text: MessageHud (centre and corner messages, unlock notes),
 // DamageText (damage numbers), Hud (the HUD root), InventoryGui (the crafting tabs) and
 // Localization. Nothing is drawn: each keeps what it showed so tests can read what a player sees.
 using System;
@@ -30,6 +30,11 @@ public class MessageHud : MonoBehaviour
     public List<Shown> m_shown = new List<Shown>();
 
     public string GetLastMessage() => m_shown.Count > 0 ? m_shown[m_shown.Count - 1].m_text : null;
+
+    /// <summary>Every unlock note (new recipe, new item) queued, as "topic description", oldest first.</summary>
+    public List<string> m_unlocks = new List<string>();
+
+    public void QueueUnlockMsg(Sprite icon, string topic, string description) => m_unlocks.Add(topic + " " + description);
 
     protected void Awake()
     {

@@ -32,6 +32,7 @@ namespace BlightedHeart.Tests
                 "# name: BlightedMeadows_Club_Wraith\n  name: indented\nname: \"BlightedMeadows_Club_Serpent\" # mine\nnames: x\n");
             File.WriteAllText(Path.Combine(recipes, "BlightedMeadows_Bow_Blight.yaml"), "item: x\n- name: listed\n");
             File.WriteAllText(Path.Combine(recipes, "notes.yml.txt"), "name: BlightedMeadows_Bow_Serpent\n");
+            File.WriteAllText(Path.Combine(recipes, "Sub", "mace.yaml"), "\uFEFFname: 'Recipe_BlightedSwamp_MaceIron_Blight'\nname: other\n");
 
             Paths.ConfigPath = ConfigDir;
             UnityEngine.Random.InitState(7);
