@@ -9,10 +9,8 @@ namespace Jotunn
 
         public static void LogDebug(object data) => Write("Debug", data);
         public static void LogInfo(object data) => Write("Info", data);
-        public static void LogMessage(object data) => Write("Message", data);
         public static void LogWarning(object data) => Write("Warning", data);
         public static void LogError(object data) => Write("Error", data);
-        public static void LogFatal(object data) => Write("Fatal", data);
 
         private static void Write(string level, object data)
         {

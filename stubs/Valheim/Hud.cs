@@ -144,7 +144,6 @@ public class InventoryGui : MonoBehaviour
     public void OnTabCraftPressed() => m_upgradeTab = false;
     public void OnTabUpgradePressed() => m_upgradeTab = true;
     public bool InCraftTab() => !m_upgradeTab;
-    public bool InUpgradeTab() => m_upgradeTab;
 }
 
 /// <summary>
@@ -169,8 +168,6 @@ public class Localization
     internal static readonly Dictionary<string, string> s_gameWords = new Dictionary<string, string>();
 
     private string m_language = "English";
-
-    public string GetSelectedLanguage() => m_language;
 
     public void SetLanguage(string language) => m_language = string.IsNullOrEmpty(language) ? "English" : language;
 

@@ -39,7 +39,6 @@ public class ItemDrop : MonoBehaviour
             public ItemType m_itemType = ItemType.Misc;
             public int m_maxStackSize = 1;
             public int m_maxQuality = 1;
-            public float m_weight = 1f;
             public float m_armor;
             public float m_maxDurability = 100f;
             public HitData.DamageTypes m_damages;
@@ -49,8 +48,6 @@ public class ItemDrop : MonoBehaviour
         }
 
         public int m_stack = 1;
-        public float m_durability = 100f;
-        public int m_quality = 1;
         public int m_variant;
         public SharedData m_shared = new SharedData();
         /// <summary>The item's prefab (set by ItemDrop.Awake and Inventory.AddItem).</summary>
@@ -285,7 +282,6 @@ public class Inventory
         return count;
     }
 
-    public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
 }
 
 /// <summary>Effects to spawn at a place.</summary>

@@ -152,8 +152,6 @@ public class ZDOMan
         m_onZDODestroyed?.Invoke(zdo);
     }
 
-    public List<ZDO> GetAllZDOs() => new List<ZDO>(m_objectsByID.Values);
-
     internal static void Clear() => s_instance = null;
 }
 
@@ -191,7 +189,6 @@ public class ZNet : MonoBehaviour
     }
 
     public bool IsServer() => m_isServer;
-    public bool IsDedicated() => m_isDedicated;
     public static long GetUID() => ZDOMan.GetSessionID();
 
     protected void OnDestroy()

@@ -27,8 +27,6 @@ namespace Jotunn.Entities
             }
         }
 
-        public IEnumerable<string> GetLanguages() => _languages.Keys;
-
         public bool TryTranslate(string language, string token, out string text)
         {
             text = null;
