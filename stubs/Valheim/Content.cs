@@ -327,27 +327,33 @@ public static class GameContent
         CharacterDrop drops = go.AddComponent<CharacterDrop>();
         if (row[3].Length > 0)
             drops.m_drops.Add(new CharacterDrop.Drop { m_prefab = Get(row[3]), m_amountMin = 1, m_amountMax = 1, m_chance = 1f });
-        go.AddComponent<FootStep>();
-        go.AddComponent<VisEquipment>();
-        go.AddComponent<ZSyncAnimation>();
         if (row[4].Contains("t"))
         {
             go.AddComponent<Tameable>();
             go.AddComponent<Procreation>();
             go.AddComponent<Growup>();
         }
+        Body(go, name, new Color(0.8f, 0.7f, 0.6f)).AddComponent<CharacterAnimEvent>();
+        if (row[4].Contains("p")) Particles(go);
+    }
+
+    /// <summary>What every creature and the player carry: movement parts, a body collider and a
+    /// skinned body under "Visual" (returned).</summary>
+    private static GameObject Body(GameObject go, string name, Color color)
+    {
+        go.AddComponent<FootStep>();
+        go.AddComponent<VisEquipment>();
+        go.AddComponent<ZSyncAnimation>();
         go.AddComponent<Rigidbody>();
         BoxCollider box = go.AddComponent<BoxCollider>();
         box.size = new Vector3(1f, 2f, 1f);
         box.center = new Vector3(0f, 1f, 0f);
-
         GameObject visual = Child(go, "Visual", Vector3.zero);
         visual.AddComponent<Animator>();
-        visual.AddComponent<CharacterAnimEvent>();
         SkinnedMeshRenderer body = Child(visual, "body", Vector3.zero).AddComponent<SkinnedMeshRenderer>();
         body.sharedMesh = new Mesh { name = name + "_mesh" };
-        body.sharedMaterial = NewMaterial(name + "_mat", "Custom/Creature", new Color(0.8f, 0.7f, 0.6f));
-        if (row[4].Contains("p")) Particles(go);
+        body.sharedMaterial = NewMaterial(name + "_mat", "Custom/Creature", color);
+        return visual;
     }
 
     private static void Hive()
@@ -384,18 +390,7 @@ public static class GameContent
         player.m_faction = Character.Faction.Players;
         player.m_health = 25f;
         Words("player_human", "Human");
-        go.AddComponent<FootStep>();
-        go.AddComponent<VisEquipment>();
-        go.AddComponent<ZSyncAnimation>();
-        go.AddComponent<Rigidbody>();
-        BoxCollider box = go.AddComponent<BoxCollider>();
-        box.size = new Vector3(1f, 2f, 1f);
-        box.center = new Vector3(0f, 1f, 0f);
-        GameObject visual = Child(go, "Visual", Vector3.zero);
-        visual.AddComponent<Animator>();
-        SkinnedMeshRenderer body = Child(visual, "body", Vector3.zero).AddComponent<SkinnedMeshRenderer>();
-        body.sharedMesh = new Mesh { name = "Player_mesh" };
-        body.sharedMaterial = NewMaterial("Player_mat", "Custom/Creature", new Color(0.9f, 0.8f, 0.7f));
+        Body(go, "Player", new Color(0.9f, 0.8f, 0.7f));
     }
 
     private static void Effect()
