@@ -14,7 +14,7 @@ namespace BlightedHeart.Tests
     /// fresh config folder with the files a user would have put there, the plug-in loaded through
     /// the chainloader beside a plug-in with WackyDB's GUID, then a player-hosted world.
     /// </summary>
-    public sealed class GameFixture
+    public sealed class GameFixture : IDisposable
     {
         public readonly string ConfigDir = Path.Combine(Path.GetTempPath(), "blightedheart-tests-" + Guid.NewGuid().ToString("N"));
 
@@ -39,6 +39,12 @@ namespace BlightedHeart.Tests
             Chainloader.LoadPlugins(typeof(Jotunn.Main).Assembly, typeof(FakeWackyDb).Assembly, typeof(BlightedHeartPlugin).Assembly);
             World.Start(WorldMode.PlayerHosted);
             UnityEngine.Frame.Step();
+        }
+
+        public void Dispose()
+        {
+            World.Stop();
+            Directory.Delete(ConfigDir, true);
         }
     }
 
