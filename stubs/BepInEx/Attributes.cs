@@ -1,4 +1,4 @@
-// Stand-in for BepInEx's plug-in attributes: BepInPlugin (GUID, name, version) and BepInDependency.
+// Stand-in for BepInEx's plug-in attributes: BepInPlugin (GUID, name, version) and BepInDependency (hard only).
 using System;
 
 namespace BepInEx
@@ -26,19 +26,15 @@ namespace BepInEx
     {
         public enum DependencyFlags
         {
-            /// <summary>The plug-in is not loaded without the dependency.</summary>
+            /// <summary>The plug-in is not loaded without the dependency (the only kind here).</summary>
             HardDependency = 1,
-            /// <summary>The dependency only loads first when it is there.</summary>
-            SoftDependency = 2,
         }
 
         public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
 
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
         {
             this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
         }
     }
 }

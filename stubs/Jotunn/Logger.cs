@@ -5,16 +5,11 @@ namespace Jotunn
 {
     public static class Logger
     {
-        private static readonly object Lock = new object();
-
         public static void LogDebug(object data) => Write("Debug", data);
         public static void LogInfo(object data) => Write("Info", data);
         public static void LogWarning(object data) => Write("Warning", data);
         public static void LogError(object data) => Write("Error", data);
 
-        private static void Write(string level, object data)
-        {
-            lock (Lock) Console.Out.WriteLine($"[{level,-7}: Jotunn] {data}");
-        }
+        private static void Write(string level, object data) => Console.Out.WriteLine($"[{level,-7}: Jotunn] {data}");
     }
 }

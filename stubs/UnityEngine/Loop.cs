@@ -11,8 +11,6 @@ namespace UnityEngine
     public static class Time
     {
         public static float time { get; internal set; }
-        public static float deltaTime { get; internal set; } = 1f / 30f;
-        public static int frameCount { get; internal set; }
     }
 
     /// <summary>The host's frame loop: what the engine does once a frame.</summary>
@@ -22,9 +20,7 @@ namespace UnityEngine
         /// then the destroys requested during the frame.</summary>
         public static void Step(float dt = 1f / 30f)
         {
-            Time.deltaTime = dt;
             Time.time += dt;
-            Time.frameCount++;
             foreach (MonoBehaviour mb in Loop.Running())
                 if (!mb.m_started)
                 {
@@ -33,8 +29,9 @@ namespace UnityEngine
                 }
             foreach (MonoBehaviour mb in Loop.Running()) Loop.Send(mb, "Update");
             foreach (MonoBehaviour mb in Loop.Running())
-                foreach (Coroutine co in mb.m_coroutines.ToArray())
-                    if (!mb.m_destroyed) co.Advance();
+                if (mb.m_coroutines.Count > 0)
+                    foreach (Coroutine co in mb.m_coroutines.ToArray())
+                        if (!mb.m_destroyed) co.Advance();
             foreach (MonoBehaviour mb in Loop.Running()) Loop.Send(mb, "LateUpdate");
             Object.ProcessPendingDestroys();
         }
@@ -49,11 +46,12 @@ namespace UnityEngine
 
     internal static class Loop
     {
+        // The woken behaviours (Component.Awaken adds, destroy removes); prefabs never wake.
         internal static readonly List<MonoBehaviour> s_behaviours = new List<MonoBehaviour>();
         private static readonly Dictionary<(Type, string), MethodInfo> s_messages = new Dictionary<(Type, string), MethodInfo>();
 
         internal static MonoBehaviour[] Running()
-            => s_behaviours.Where(mb => !mb.m_destroyed && mb.m_awoken && mb.enabled && mb.gameObject.activeInHierarchy).ToArray();
+            => s_behaviours.Where(mb => !mb.m_destroyed && mb.enabled && mb.gameObject.activeInHierarchy).ToArray();
 
         /// <summary>Calls the named message on the most derived type that declares it, at any access level.</summary>
         internal static void Send(MonoBehaviour mb, string message)
@@ -77,15 +75,13 @@ namespace UnityEngine
         }
     }
 
-    public class YieldInstruction { }
-
-    public sealed class WaitForSeconds : YieldInstruction
+    public sealed class WaitForSeconds
     {
         internal readonly float m_seconds;
         public WaitForSeconds(float seconds) { m_seconds = seconds; }
     }
 
-    public sealed class Coroutine : YieldInstruction
+    public sealed class Coroutine
     {
         private readonly MonoBehaviour m_owner;
         private readonly Stack<IEnumerator> m_stack = new Stack<IEnumerator>();
@@ -112,12 +108,11 @@ namespace UnityEngine
                 catch (Exception e)
                 {
                     Debug.LogException(e);
-                    more = false;
-                    m_stack.Clear();
+                    break;
                 }
                 if (!more)
                 {
-                    if (m_stack.Count > 0) m_stack.Pop();
+                    m_stack.Pop();
                     continue;
                 }
                 if (top.Current is IEnumerator nested)
@@ -137,7 +132,6 @@ namespace UnityEngine
     {
         public static void Log(object message) => Console.WriteLine(message);
         public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
-        public static void LogError(object message) => Console.WriteLine("Error: " + message);
         public static void LogException(Exception exception) => Console.WriteLine("Exception: " + exception);
     }
 }

@@ -13,20 +13,16 @@ namespace UnityEngine
     public sealed class SerializeField : Attribute { }
 
     [Flags]
-    public enum HideFlags
-    {
-        None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8,
-        DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61
-    }
+    public enum HideFlags { None = 0, HideAndDontSave = 61 }
 
     public class Object
     {
-        // Every live object, assets included, in creation order (Resources.FindObjectsOfTypeAll).
+        // Every live object, assets included (Resources.FindObjectsOfTypeAll).
         internal static readonly HashSet<Object> s_live = new HashSet<Object>();
         private static readonly List<Object> s_pendingDestroy = new List<Object>();
         private static int s_nextId;
 
-        private readonly int m_instanceId = ++s_nextId;
+        internal readonly int m_instanceId = ++s_nextId;
         private string m_name = "";
         internal bool m_destroyed;
         public HideFlags hideFlags;
@@ -34,7 +30,6 @@ namespace UnityEngine
         public Object() { s_live.Add(this); }
 
         public virtual string name { get => m_name; set => m_name = value; }
-        public int GetInstanceID() => m_instanceId;
         public override string ToString() => name + " (" + GetType().FullName + ")";
 
         // A destroyed object compares equal to null, as in Unity.
@@ -49,27 +44,21 @@ namespace UnityEngine
         public override bool Equals(object other) => other is Object o ? this == o : other == null && m_destroyed;
         public override int GetHashCode() => m_instanceId;
 
-        public static T Instantiate<T>(T original) where T : Object => Clone(original, null, false, default, default);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-            => Clone(original, null, true, position, rotation);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Clone(original, parent, false, default, default);
-
-        private static T Clone<T>(T original, Transform parent, bool placed, Vector3 position, Quaternion rotation) where T : Object
+        // Only GameObjects are instantiated here; the copy is placed before its components wake.
+        public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation)
         {
-            if (original == null) throw new ArgumentException("The Object you want to instantiate is null.");
-            GameObject source = original is Component c ? c.gameObject : original as GameObject;
-            if (source == null) throw new NotSupportedException("Instantiate of " + original.GetType().Name);
-            var map = new Dictionary<Object, Object>();
-            GameObject copy = Cloner.CopyHierarchy(source, map);
-            copy.name = source.name + "(Clone)";
-            if (parent != null) copy.transform.SetParent(parent, false);
-            if (placed)
-            {
-                copy.transform.position = position;
-                copy.transform.rotation = rotation;
-            }
+            GameObject copy = Cloner.CopyHierarchy(original);
+            copy.transform.position = position;
+            copy.transform.rotation = rotation;
             copy.Wake();
-            return (T)map[original];
+            return copy;
+        }
+
+        public static GameObject Instantiate(GameObject original, Transform parent)
+        {
+            GameObject copy = Cloner.CopyHierarchy(original);
+            copy.transform.SetParent(parent, false);
+            return copy;
         }
 
         /// <summary>Destroyed at the end of the current frame.</summary>
@@ -80,8 +69,7 @@ namespace UnityEngine
 
         public static void DestroyImmediate(Object obj, bool allowDestroyingAssets = false)
         {
-            if (obj == null) return;
-            obj.DestroyNow();
+            if (obj != null) obj.DestroyNow();
         }
 
         internal virtual void DestroyNow()
@@ -102,13 +90,10 @@ namespace UnityEngine
 
         public static void DontDestroyOnLoad(Object target) { }
 
-        /// <summary>Live components of T on objects active in the hierarchy.</summary>
-        public static T[] FindObjectsOfType<T>() where T : Object
-            => s_live.OfType<T>().Where(o => !(o is Component c) || c.gameObject.activeInHierarchy)
-                .Where(o => !(o is GameObject g) || g.activeInHierarchy)
-                .OrderBy(o => o.m_instanceId).ToArray();
-
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
+        /// <summary>Live behaviours of T on objects active in the hierarchy, in creation order. Only
+        /// the woken behaviours are looked at: every behaviour of an active object has woken.</summary>
+        public static T[] FindObjectsOfType<T>() where T : MonoBehaviour
+            => Loop.s_behaviours.OfType<T>().Where(b => b.gameObject.activeInHierarchy).OrderBy(b => b.m_instanceId).ToArray();
     }
 
     public sealed class GameObject : Object
@@ -119,7 +104,6 @@ namespace UnityEngine
 
         public Transform transform { get; internal set; }
 
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name)
         {
@@ -130,7 +114,6 @@ namespace UnityEngine
         // For the cloner: an object with no components yet.
         internal GameObject(string name, bool bare) { this.name = name; }
 
-        public GameObject gameObject => this;
         public bool activeSelf => m_activeSelf;
         public bool activeInHierarchy => m_activeSelf && (transform?.parent == null || transform.parent.gameObject.activeInHierarchy);
 
@@ -144,12 +127,7 @@ namespace UnityEngine
         internal void Wake()
         {
             if (!activeInHierarchy) return;
-            foreach (Component c in m_components.ToArray())
-                if (!c.m_destroyed && !c.m_awoken)
-                {
-                    c.m_awoken = true;
-                    if (c is MonoBehaviour mb) Loop.Send(mb, "Awake");
-                }
+            foreach (Component c in m_components.ToArray()) c.Awaken();
             for (int i = 0; i < transform.childCount; i++)
                 transform.GetChild(i).gameObject.Wake();
         }
@@ -159,7 +137,6 @@ namespace UnityEngine
             var c = (Component)Activator.CreateInstance(type, true);
             c.m_gameObject = this;
             m_components.Add(c);
-            if (c is MonoBehaviour mb) Loop.s_behaviours.Add(mb);
             return c;
         }
 
@@ -170,16 +147,11 @@ namespace UnityEngine
             if (componentType == typeof(RectTransform) && !(transform is RectTransform))
                 return transform.BecomeRect();
             Component c = Attach(componentType);
-            if (activeInHierarchy && !c.m_awoken)
-            {
-                c.m_awoken = true;
-                if (c is MonoBehaviour mb) Loop.Send(mb, "Awake");
-            }
+            if (activeInHierarchy) c.Awaken();
             return c;
         }
 
         public T GetComponent<T>() => m_components.OfType<T>().FirstOrDefault();
-        public Component GetComponent(Type type) => m_components.FirstOrDefault(type.IsInstanceOfType);
         public T[] GetComponents<T>() => m_components.OfType<T>().ToArray();
 
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
@@ -197,16 +169,6 @@ namespace UnityEngine
             found.AddRange(go.m_components.OfType<T>());
             for (int i = 0; i < go.transform.childCount; i++)
                 Collect(go.transform.GetChild(i).gameObject, includeInactive, found);
-        }
-
-        public T GetComponentInParent<T>()
-        {
-            for (Transform t = transform; t != null; t = t.parent)
-            {
-                T c = t.gameObject.GetComponent<T>();
-                if (c != null) return c;
-            }
-            return default;
         }
 
         internal override void DestroyNow()
@@ -229,12 +191,22 @@ namespace UnityEngine
         public Transform transform => m_gameObject.transform;
         public override string name { get => m_gameObject.name; set => m_gameObject.name = value; }
 
+        // Awake once; a woken MonoBehaviour joins the frame loop.
+        internal void Awaken()
+        {
+            if (m_awoken || m_destroyed) return;
+            m_awoken = true;
+            if (this is MonoBehaviour mb)
+            {
+                Loop.s_behaviours.Add(mb);
+                Loop.Send(mb, "Awake");
+            }
+        }
+
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
         public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>() => m_gameObject.GetComponentInParent<T>();
 
         internal override void DestroyNow()
         {
@@ -303,10 +275,13 @@ namespace UnityEngine
     {
         private static readonly Dictionary<Type, FieldInfo[]> s_fields = new Dictionary<Type, FieldInfo[]>();
 
-        internal static GameObject CopyHierarchy(GameObject source, Dictionary<Object, Object> map)
+        /// <summary>The copy, named "(Clone)", not yet woken.</summary>
+        internal static GameObject CopyHierarchy(GameObject source)
         {
+            var map = new Dictionary<Object, Object>();
             GameObject copy = CopyObjects(source, map);
-            foreach (KeyValuePair<Object, Object> pair in map.ToArray())
+            copy.name = source.name + "(Clone)";
+            foreach (KeyValuePair<Object, Object> pair in map)
                 if (pair.Key is Component from && !(from is Transform))
                     CopyFields(from, pair.Value, from.GetType(), map);
             return copy;
@@ -359,11 +334,11 @@ namespace UnityEngine
         {
             if (value == null) return !declared.IsValueType;
             Type t = value.GetType();
-            if (t.IsPrimitive || t.IsEnum || value is string || value is Object || t.IsValueType) return true;
-            if (t.IsArray) return true;
-            if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return true;
+            if (value is string || value is Object || t.IsValueType || t.IsArray || IsList(t)) return true;
             return t.IsSerializable && !(value is Delegate) && !(value is System.Collections.IDictionary);
         }
+
+        private static bool IsList(Type t) => t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>);
 
         private static object Copy(object value, Dictionary<Object, Object> map, int depth)
         {
@@ -382,13 +357,13 @@ namespace UnityEngine
                 for (int i = 0; i < array.Length; i++) result.SetValue(Copy(array.GetValue(i), map, depth + 1), i);
                 return result;
             }
-            if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>))
+            if (IsList(t))
             {
                 var list = (System.Collections.IList)Activator.CreateInstance(t);
                 foreach (object item in (System.Collections.IList)value) list.Add(Copy(item, map, depth + 1));
                 return list;
             }
-            if (t.IsValueType && (t.Namespace == "UnityEngine" || t.IsPrimitive)) return value;
+            if (t.IsValueType && t.Namespace == "UnityEngine") return value;
             object clone = t.IsValueType ? value
                 : t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
                     ? Activator.CreateInstance(t, true)

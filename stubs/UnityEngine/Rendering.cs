@@ -9,7 +9,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLCore = 17, Vulkan = 21 }
+    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4 }
     public enum IndexFormat { UInt16, UInt32 }
 }
 
@@ -25,7 +25,7 @@ namespace UnityEngine
     {
         /// <summary>Every live object of T, inactive ones and assets included.</summary>
         public static T[] FindObjectsOfTypeAll<T>() where T : Object
-            => Object.s_live.OfType<T>().OrderBy(o => o.GetInstanceID()).ToArray();
+            => Object.s_live.OfType<T>().OrderBy(o => o.m_instanceId).ToArray();
 
         public static T GetBuiltinResource<T>(string path) where T : Object
         {
@@ -102,9 +102,9 @@ namespace UnityEngine
     }
 
     public enum TextureFormat { RGBA32 = 4 }
-    public enum TextureWrapMode { Repeat, Clamp }
+    public enum TextureWrapMode { Repeat }
     public enum RenderTextureFormat { ARGB32 }
-    public enum RenderTextureReadWrite { Default, Linear, sRGB }
+    public enum RenderTextureReadWrite { sRGB = 2 }
 
     public class Texture : Object
     {
@@ -266,7 +266,6 @@ namespace UnityEngine
         {
             get
             {
-                m_owned ??= new HashSet<Material>();
                 for (int i = 0; i < m_materials.Length; i++)
                     if (m_materials[i] != null && !m_owned.Contains(m_materials[i]))
                     {

@@ -2,9 +2,9 @@
 // Shadow keep what is set on them.
 namespace UnityEngine
 {
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum HorizontalWrapMode { Wrap, Overflow }
-    public enum VerticalWrapMode { Truncate, Overflow }
+    public enum TextAnchor { MiddleCenter = 4 }
+    public enum HorizontalWrapMode { Wrap }
+    public enum VerticalWrapMode { Truncate }
 }
 
 namespace UnityEngine.UI

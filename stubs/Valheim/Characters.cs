@@ -3,14 +3,13 @@
 // strips (empty here). Written from what the plug-in and the tests call; the rules are plain ones
 // stated at each member.
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public enum DestructibleType
 {
-    None = 0,
     Default = 1,
-    Tree = 2,
     Character = 4,
 }
 
@@ -192,24 +191,19 @@ public class Character : MonoBehaviour, IDestructible
 
 public class Humanoid : Character
 {
-    /// <summary>The weapon an attack uses (see EquipItem).</summary>
-    public ItemDrop.ItemData m_rightItem;
-
-    private readonly Inventory m_inventory = new Inventory("Inventory", 8, 4);
+    private readonly Inventory m_inventory = new Inventory();
+    // The weapon an attack uses (see EquipItem).
+    private ItemDrop.ItemData m_rightItem;
 
     public Inventory GetInventory() => m_inventory;
 
     public void EquipItem(ItemDrop.ItemData item) => m_rightItem = item;
 
-    public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem;
-
-    /// <summary>The plain melee path: an Attack with the current weapon hits the target at once.</summary>
-    public bool StartAttack(Character target, bool secondaryAttack = false)
+    /// <summary>The plain melee path: an Attack with the equipped weapon hits the target at once.</summary>
+    public bool StartAttack(Character target)
     {
-        ItemDrop.ItemData weapon = GetCurrentWeapon();
-        if (weapon == null || target == null) return false;
         Attack attack = new Attack();
-        attack.Start(this, weapon);
+        attack.Start(this, m_rightItem);
         attack.DoMeleeAttack(target.gameObject);
         return true;
     }
@@ -224,7 +218,6 @@ public class Player : Humanoid
     public HashSet<string> m_knownMaterial = new HashSet<string>();
     /// <summary>The no-cost cheat.</summary>
     public bool m_noPlacementCost;
-    public bool m_spawned;
 
     protected override void Awake()
     {
@@ -232,7 +225,7 @@ public class Player : Humanoid
         // Each player has its own sets, whatever the clone copied.
         m_knownRecipes = new HashSet<string>(m_knownRecipes);
         m_knownMaterial = new HashSet<string>(m_knownMaterial);
-        if (!s_players.Contains(this)) s_players.Add(this);
+        s_players.Add(this);
     }
 
     protected void OnDestroy()
@@ -244,11 +237,8 @@ public class Player : Humanoid
     public override bool IsPlayer() => true;
     public bool NoCostCheat() => m_noPlacementCost;
 
-    public static List<Player> GetAllPlayers()
-    {
-        s_players.RemoveAll(p => p == null);
-        return s_players;
-    }
+    /// <summary>The woken players (OnDestroy takes a player out).</summary>
+    public static List<Player> GetAllPlayers() => s_players;
 
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
     {
@@ -256,25 +246,21 @@ public class Player : Humanoid
             MessageHud.instance.ShowMessage(type, msg, amount, icon);
     }
 
+    private static IEnumerable<Player> InRange(Vector3 point, float range)
+        => s_players.Where(player => Vector3.Distance(player.transform.position, point) < range);
+
     public static void MessageAllInRange(Vector3 point, float range, MessageHud.MessageType type, string msg, Sprite icon = null)
     {
-        foreach (Player player in GetAllPlayers())
-            if (Vector3.Distance(player.transform.position, point) < range)
-                player.Message(type, msg, 0, icon);
+        foreach (Player player in InRange(point, range)) player.Message(type, msg, 0, icon);
     }
 
-    public static void GetPlayersInRange(Vector3 point, float range, List<Player> players)
-    {
-        foreach (Player player in GetAllPlayers())
-            if (Vector3.Distance(player.transform.position, point) < range)
-                players.Add(player);
-    }
+    public static void GetPlayersInRange(Vector3 point, float range, List<Player> players) => players.AddRange(InRange(point, range));
 
     public static Player GetClosestPlayer(Vector3 point, float maxRange)
     {
         Player closest = null;
         float best = maxRange;
-        foreach (Player player in GetAllPlayers())
+        foreach (Player player in s_players)
         {
             float d = Vector3.Distance(player.transform.position, point);
             if (d < best)
@@ -286,10 +272,10 @@ public class Player : Humanoid
         return closest;
     }
 
+    /// <summary>Nothing to do here; the plug-in's patch runs on it.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnSpawned(bool spawnValkyrie = false)
     {
-        m_spawned = true;
     }
 
     /// <summary>Plain rule: the enabled recipes in ObjectDB whose item the player knows, or all
@@ -328,15 +314,7 @@ public class Player : Humanoid
 
 public class BaseAI : MonoBehaviour
 {
-    protected Character m_character;
-    protected ZNetView m_nview;
     private bool m_alerted;
-
-    protected virtual void Awake()
-    {
-        m_character = GetComponent<Character>();
-        m_nview = GetComponent<ZNetView>();
-    }
 
     public void Alert() => m_alerted = true;
     public bool IsAlerted() => m_alerted;
@@ -350,9 +328,7 @@ public class BaseAI : MonoBehaviour
         if (a == null || b == null || a == b) return false;
         bool aPlayerSide = a.m_faction == Character.Faction.Players || a.IsTamed();
         bool bPlayerSide = b.m_faction == Character.Faction.Players || b.IsTamed();
-        if (aPlayerSide && bPlayerSide) return false;
-        if (aPlayerSide != bPlayerSide) return true;
-        return false;
+        return aPlayerSide != bPlayerSide;
     }
 }
 
@@ -370,13 +346,10 @@ public class MonsterAI : BaseAI
 
 /// <summary>One attack of a humanoid with a weapon. Plain melee: the hit is the weapon's damage
 /// times GetLevelDamageFactor(), dealt at once.</summary>
-[System.Serializable]
 public class Attack
 {
-    public float m_damageMultiplier = 1f;
-
-    [System.NonSerialized] public Humanoid m_character;
-    [System.NonSerialized] public ItemDrop.ItemData m_weapon;
+    public Humanoid m_character;
+    public ItemDrop.ItemData m_weapon;
 
     public bool Start(Humanoid character, ItemDrop.ItemData weapon)
     {
@@ -392,24 +365,22 @@ public class Attack
         return 1f + Mathf.Max(0, m_character.GetLevel() - 1) * 0.5f;
     }
 
-    /// <summary>Hits the first IDestructible on the target or its parents and returns the hit.</summary>
-    public HitData DoMeleeAttack(GameObject target)
+    /// <summary>Hits the first IDestructible on the target or its parents.</summary>
+    public void DoMeleeAttack(GameObject target)
     {
         IDestructible destructible = FindDestructible(target);
-        if (destructible == null) return null;
+        if (destructible == null) return;
         HitData hit = new HitData();
         hit.m_damage = m_weapon.m_shared.m_damages;
-        hit.m_damage.Modify(m_damageMultiplier * GetLevelDamageFactor());
+        hit.m_damage.Modify(GetLevelDamageFactor());
         hit.m_point = destructible is Character c ? c.GetCenterPoint() : target.transform.position;
-        hit.m_dir = (target.transform.position - m_character.transform.position).normalized;
         hit.SetAttacker(m_character);
         destructible.Damage(hit);
-        return hit;
     }
 
     private static IDestructible FindDestructible(GameObject target)
     {
-        for (Transform t = target != null ? target.transform : null; t != null; t = t.parent)
+        for (Transform t = target.transform; t != null; t = t.parent)
             foreach (Component c in t.GetComponents<Component>())
                 if (c is IDestructible d) return d;
         return null;
@@ -445,21 +416,16 @@ public class CharacterDrop : MonoBehaviour
         return list;
     }
 
-    /// <summary>Called by Character.OnDeath on the owner: instantiates the drop list.</summary>
+    /// <summary>Called by Character.OnDeath on the owner: instantiates the drop list within
+    /// 0.5 m of the character's centre.</summary>
     public void OnDeath()
     {
-        Character character = GetComponent<Character>();
-        Vector3 center = character != null ? character.GetCenterPoint() : transform.position;
-        DropItems(GenerateDropList(), center, 0.5f);
-    }
-
-    public static void DropItems(List<KeyValuePair<GameObject, int>> drops, Vector3 centerPos, float dropArea)
-    {
-        foreach (KeyValuePair<GameObject, int> drop in drops)
+        Vector3 center = GetComponent<Character>().GetCenterPoint();
+        foreach (KeyValuePair<GameObject, int> drop in GenerateDropList())
             for (int i = 0; i < drop.Value; i++)
             {
-                Vector2 r = UnityEngine.Random.insideUnitCircle * dropArea;
-                UnityEngine.Object.Instantiate(drop.Key, centerPos + new Vector3(r.x, 0f, r.y), Quaternion.identity);
+                Vector2 r = UnityEngine.Random.insideUnitCircle * 0.5f;
+                UnityEngine.Object.Instantiate(drop.Key, center + new Vector3(r.x, 0f, r.y), Quaternion.identity);
             }
     }
 }

@@ -132,7 +132,7 @@ public static class GameContent
             MaterialItem(SecondMaterial[i]);
         }
         foreach (string name in OtherMaterials) MaterialItem(name);
-        foreach (string name in Trophies) Item(name, ItemDrop.ItemData.ItemType.Trophy, 20);
+        foreach (string name in Trophies) Item(name, 20);
         foreach (string name in BossItems) MaterialItem(name);
 
         foreach (string name in Stations) Station(name);
@@ -213,7 +213,7 @@ public static class GameContent
         return sb.ToString();
     }
 
-    private static ItemDrop Item(string name, ItemDrop.ItemData.ItemType type, int maxStack)
+    private static ItemDrop Item(string name, int maxStack)
     {
         GameObject go = NewPrefab(name);
         ItemDrop drop = go.AddComponent<ItemDrop>();
@@ -225,7 +225,6 @@ public static class GameContent
         string token = "item_" + name.ToLowerInvariant();
         shared.m_name = "$" + token;
         shared.m_description = "$" + token + "_description";
-        shared.m_itemType = type;
         shared.m_maxStackSize = maxStack;
         drop.m_itemData.m_dropPrefab = go;
         Words(token, Display(name));
@@ -234,45 +233,34 @@ public static class GameContent
         return drop;
     }
 
-    private static ItemDrop MaterialItem(string name) => Get(name)?.GetComponent<ItemDrop>() ?? Item(name, ItemDrop.ItemData.ItemType.Material, 50);
+    private static ItemDrop MaterialItem(string name) => Get(name)?.GetComponent<ItemDrop>() ?? Item(name, 50);
 
     /// <summary>Damage by tier (Club: 12 blunt) and kind: maces, clubs, sledges and fists blunt;
     /// spears, atgeirs and bows pierce; the rest slash (axes also chop).</summary>
     private static ItemDrop Weapon(string name, int tier)
     {
-        bool bow = name.StartsWith("Bow") || name.StartsWith("Crossbow");
-        bool twoHanded = name.StartsWith("Battleaxe") || name.StartsWith("THSword") || name.StartsWith("Atgeir") || name.StartsWith("Sledge");
-        ItemDrop drop = Item(name, bow ? ItemDrop.ItemData.ItemType.Bow
-            : twoHanded ? ItemDrop.ItemData.ItemType.TwoHandedWeapon : ItemDrop.ItemData.ItemType.OneHandedWeapon, 1);
+        ItemDrop drop = Item(name, 1);
         ItemDrop.ItemData.SharedData shared = drop.m_itemData.m_shared;
         float damage = 12f + 20f * tier;
         if (name.StartsWith("Mace") || name.StartsWith("Club") || name.StartsWith("Sledge") || name.StartsWith("Fist"))
             shared.m_damages.m_blunt = damage;
-        else if (bow || name.StartsWith("Spear") || name.StartsWith("Atgeir"))
+        else if (name.StartsWith("Bow") || name.StartsWith("Crossbow") || name.StartsWith("Spear") || name.StartsWith("Atgeir"))
             shared.m_damages.m_pierce = damage;
         else
             shared.m_damages.m_slash = damage;
         if (name.StartsWith("Axe") || name.StartsWith("Battleaxe")) shared.m_damages.m_chop = damage;
         shared.m_maxDurability = 100f + 50f * tier;
-        shared.m_maxQuality = 4;
         return drop;
     }
 
-    /// <summary>Armour by tier and slot; worn pieces carry an overlay material.</summary>
+    /// <summary>Armour by tier (capes 1); worn pieces (not shields) carry an overlay material.</summary>
     private static ItemDrop ArmourPiece(string name, int tier)
     {
-        ItemDrop.ItemData.ItemType type =
-            name.StartsWith("Shield") ? ItemDrop.ItemData.ItemType.Shield
-            : name.StartsWith("Helmet") ? ItemDrop.ItemData.ItemType.Helmet
-            : name.StartsWith("Cape") ? ItemDrop.ItemData.ItemType.Shoulder
-            : name.EndsWith("Legs") || name.EndsWith("legs") || name.EndsWith("Greaves") ? ItemDrop.ItemData.ItemType.Legs
-            : ItemDrop.ItemData.ItemType.Chest;
-        ItemDrop drop = Item(name, type, 1);
+        ItemDrop drop = Item(name, 1);
         ItemDrop.ItemData.SharedData shared = drop.m_itemData.m_shared;
-        shared.m_armor = type == ItemDrop.ItemData.ItemType.Shoulder ? 1f : 2f + 6f * tier;
+        shared.m_armor = name.StartsWith("Cape") ? 1f : 2f + 6f * tier;
         shared.m_maxDurability = 200f + 100f * tier;
-        shared.m_maxQuality = 4;
-        if (type != ItemDrop.ItemData.ItemType.Shield)
+        if (!name.StartsWith("Shield"))
             shared.m_armorMaterial = NewMaterial(name + "_armor_mat", "Standard", new Color(0.7f, 0.6f, 0.5f));
         return drop;
     }
@@ -292,7 +280,6 @@ public static class GameContent
         recipe.name = "Recipe_" + item.gameObject.name;
         recipe.m_item = item;
         recipe.m_craftingStation = station;
-        recipe.m_minStationLevel = 1;
         recipe.m_resources = resources.ToArray();
         Recipes.Add(recipe);
     }

@@ -8,7 +8,7 @@ using System.Text;
 using UnityEngine;
 using UnityEngine.UI;
 
-public class MessageHud : MonoBehaviour
+public class MessageHud : Singleton<MessageHud>
 {
     public enum MessageType
     {
@@ -23,9 +23,6 @@ public class MessageHud : MonoBehaviour
         public override string ToString() => m_type + ": " + m_text;
     }
 
-    private static MessageHud m_instance;
-    public static MessageHud instance => m_instance;
-
     /// <summary>Every message shown, localized, oldest first.</summary>
     public List<Shown> m_shown = new List<Shown>();
 
@@ -35,16 +32,6 @@ public class MessageHud : MonoBehaviour
     public List<string> m_unlocks = new List<string>();
 
     public void QueueUnlockMsg(Sprite icon, string topic, string description) => m_unlocks.Add(topic + " " + description);
-
-    protected void Awake()
-    {
-        m_instance = this;
-    }
-
-    protected void OnDestroy()
-    {
-        if (m_instance == this) m_instance = null;
-    }
 
     /// <summary>Localizes the text for the selected language and shows it.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -56,59 +43,35 @@ public class MessageHud : MonoBehaviour
     }
 }
 
-public class DamageText : MonoBehaviour
+public class DamageText : Singleton<DamageText>
 {
     public enum TextType
     {
         Normal,
-        Resistant,
-        Weak,
-        Immune,
-        Heal,
-        TooHard,
-        Blocked,
-        Bonus,
     }
 
     public class Shown
     {
-        public TextType m_type;
-        public Vector3 m_pos;
         public float m_damage;
-        public bool m_player;
     }
 
-    public static DamageText instance { get; private set; }
-
-    /// <summary>Every number shown, oldest first.</summary>
+    /// <summary>Every number shown (its damage), oldest first.</summary>
     public List<Shown> m_shown = new List<Shown>();
-
-    protected void Awake()
-    {
-        instance = this;
-    }
-
-    protected void OnDestroy()
-    {
-        if (instance == this) instance = null;
-    }
 
     public void ShowText(TextType type, Vector3 pos, float dmg, bool player = false)
     {
-        m_shown.Add(new Shown { m_type = type, m_pos = pos, m_damage = dmg, m_player = player });
+        m_shown.Add(new Shown { m_damage = dmg });
     }
 }
 
 /// <summary>The HUD: a root object holding a Text that carries the game's font.</summary>
-public class Hud : MonoBehaviour
+public class Hud : Singleton<Hud>
 {
-    public static Hud instance { get; private set; }
-
     public GameObject m_rootObject;
 
-    protected void Awake()
+    protected override void Awake()
     {
-        instance = this;
+        base.Awake();
         m_rootObject = new GameObject("hudroot");
         m_rootObject.transform.SetParent(transform, false);
         GameObject label = new GameObject("HealthText");
@@ -117,29 +80,12 @@ public class Hud : MonoBehaviour
         text.font = new Font { name = "AveriaSerifLibre-Bold" };
         text.fontSize = 18;
     }
-
-    protected void OnDestroy()
-    {
-        if (instance == this) instance = null;
-    }
 }
 
 /// <summary>The crafting window; OnTabCraftPressed / OnTabUpgradePressed pick the tab.</summary>
-public class InventoryGui : MonoBehaviour
+public class InventoryGui : Singleton<InventoryGui>
 {
-    public static InventoryGui instance { get; private set; }
-
     private bool m_upgradeTab;
-
-    protected void Awake()
-    {
-        instance = this;
-    }
-
-    protected void OnDestroy()
-    {
-        if (instance == this) instance = null;
-    }
 
     public void OnTabCraftPressed() => m_upgradeTab = false;
     public void OnTabUpgradePressed() => m_upgradeTab = true;

@@ -13,32 +13,13 @@ public class ItemDrop : MonoBehaviour
     [Serializable]
     public class ItemData
     {
-        public enum ItemType
-        {
-            None = 0,
-            Material = 1,
-            Consumable = 2,
-            OneHandedWeapon = 3,
-            Bow = 4,
-            Shield = 5,
-            Helmet = 6,
-            Chest = 7,
-            Legs = 11,
-            Trophy = 13,
-            TwoHandedWeapon = 14,
-            Misc = 16,
-            Shoulder = 17,
-        }
-
         [Serializable]
         public class SharedData
         {
             public string m_name = "";
             public string m_description = "";
             public string m_dlc = "";
-            public ItemType m_itemType = ItemType.Misc;
             public int m_maxStackSize = 1;
-            public int m_maxQuality = 1;
             public float m_armor;
             public float m_maxDurability = 100f;
             public HitData.DamageTypes m_damages;
@@ -48,7 +29,6 @@ public class ItemDrop : MonoBehaviour
         }
 
         public int m_stack = 1;
-        public int m_variant;
         public SharedData m_shared = new SharedData();
         /// <summary>The item's prefab (set by ItemDrop.Awake and Inventory.AddItem).</summary>
         public GameObject m_dropPrefab;
@@ -105,14 +85,6 @@ public class HitData
 
     public enum DamageType
     {
-        Blunt = 1,
-        Slash = 2,
-        Pierce = 4,
-        Chop = 8,
-        Pickaxe = 16,
-        Fire = 32,
-        Frost = 64,
-        Lightning = 128,
         Poison = 256,
         Spirit = 512,
     }
@@ -121,11 +93,6 @@ public class HitData
     {
         Normal,
         Resistant,
-        Weak,
-        Immune,
-        Ignore,
-        VeryResistant,
-        VeryWeak,
     }
 
     [Serializable]
@@ -137,7 +104,6 @@ public class HitData
 
     public DamageTypes m_damage;
     public Vector3 m_point;
-    public Vector3 m_dir;
     public ZDOID m_attacker = ZDOID.None;
 
     public float GetTotalDamage() => m_damage.GetTotalDamage();
@@ -164,7 +130,6 @@ public class Recipe : ScriptableObject
     public int m_amount = 1;
     public bool m_enabled = true;
     public CraftingStation m_craftingStation;
-    public int m_minStationLevel = 1;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 }
 
@@ -190,22 +155,10 @@ public class CraftingStation : MonoBehaviour
 }
 
 /// <summary>Every item prefab and every recipe.</summary>
-public class ObjectDB : MonoBehaviour
+public class ObjectDB : Singleton<ObjectDB>
 {
-    public static ObjectDB instance { get; private set; }
-
     public List<GameObject> m_items = new List<GameObject>();
     public List<Recipe> m_recipes = new List<Recipe>();
-
-    protected void Awake()
-    {
-        instance = this;
-    }
-
-    protected void OnDestroy()
-    {
-        if (instance == this) instance = null;
-    }
 
     /// <summary>Scans m_items each time, so items added later are found.</summary>
     public GameObject GetItemPrefab(string name)
@@ -220,16 +173,6 @@ public class ObjectDB : MonoBehaviour
 public class Inventory
 {
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
-    private readonly string m_name;
-    private readonly int m_width;
-    private readonly int m_height;
-
-    public Inventory(string name, int w, int h)
-    {
-        m_name = name;
-        m_width = w;
-        m_height = h;
-    }
 
     /// <summary>Adds an amount of the ObjectDB item with that prefab name; returns the item
     /// (the last one for an unstackable item), or null if there is no such item.</summary>
@@ -281,7 +224,6 @@ public class Inventory
                 count += item.m_stack;
         return count;
     }
-
 }
 
 /// <summary>Effects to spawn at a place.</summary>
@@ -292,29 +234,15 @@ public class EffectList
     public class EffectData
     {
         public GameObject m_prefab;
-        public bool m_enabled = true;
-        public int m_variant = -1;
-        public bool m_attach;
-        public bool m_scale;
     }
 
     public EffectData[] m_effectPrefabs = new EffectData[0];
 
-    /// <summary>Instantiates each enabled effect prefab at the place and returns the instances.</summary>
-    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1)
+    /// <summary>Instantiates each effect prefab at the place.</summary>
+    public void Create(Vector3 basePos, Quaternion baseRot)
     {
-        List<GameObject> created = new List<GameObject>();
-        if (m_effectPrefabs == null) return created.ToArray();
         foreach (EffectData effect in m_effectPrefabs)
-        {
-            if (effect == null || !effect.m_enabled || effect.m_prefab == null) continue;
-            if (variant >= 0 && effect.m_variant >= 0 && effect.m_variant != variant) continue;
-            GameObject go = UnityEngine.Object.Instantiate(effect.m_prefab, basePos, baseRot);
-            if (effect.m_scale) go.transform.localScale = Vector3.one * scale;
-            if (effect.m_attach && baseParent != null) go.transform.SetParent(baseParent, true);
-            created.Add(go);
-        }
-        return created.ToArray();
+            UnityEngine.Object.Instantiate(effect.m_prefab, basePos, baseRot);
     }
 }
 
@@ -322,7 +250,6 @@ public class EffectList
 /// start effect at the spawn point and, after m_spawnBossDelay seconds, spawns m_bossPrefab there.</summary>
 public class OfferingBowl : MonoBehaviour
 {
-    public string m_name = "$piece_offerbowl";
     public string m_useItemText = "$piece_offerbowl_offeritem";
     public ItemDrop m_bossItem;
     public int m_bossItems = 1;
@@ -335,15 +262,13 @@ public class OfferingBowl : MonoBehaviour
     public float m_spawnYOffset = 1f;
     public float m_spawnBossDelay = 5f;
     public EffectList m_spawnBossStartEffects = new EffectList();
-    public EffectList m_spawnBossDoneffects = new EffectList();
 
     /// <summary>A press tells the user what the altar wants; a hold does nothing.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
-        if (hold || user == null) return false;
-        string wanted = m_bossItem != null ? m_bossItem.m_itemData.m_shared.m_name : "";
-        user.Message(MessageHud.MessageType.Center, m_useItemText + " " + wanted + " x" + m_bossItems);
+        if (hold) return false;
+        user.Message(MessageHud.MessageType.Center, m_useItemText + " " + m_bossItem.m_itemData.m_shared.m_name + " x" + m_bossItems);
         return true;
     }
 
@@ -352,7 +277,6 @@ public class OfferingBowl : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool UseItem(Humanoid user, ItemDrop.ItemData item)
     {
-        if (m_bossItem == null || item == null) return false;
         if (item.m_shared.m_name != m_bossItem.m_itemData.m_shared.m_name)
         {
             user.Message(MessageHud.MessageType.Center, "$msg_offerwrong");
@@ -365,34 +289,18 @@ public class OfferingBowl : MonoBehaviour
         }
         user.GetInventory().RemoveItem(item, m_bossItems);
         user.Message(MessageHud.MessageType.Center, "$msg_offerdone");
-        SpawnBoss(GetSpawnPosition());
-        return true;
-    }
-
-    private Vector3 GetSpawnPosition()
-    {
-        Vector3 pos = m_spawnPoints.Count > 0 && m_spawnPoints[0] != null
-            ? m_spawnPoints[0].transform.position
-            : transform.position + transform.rotation * m_spawnAreaOffset;
-        if (m_enableSolidHeightCheck && ZoneSystem.instance != null
-            && ZoneSystem.instance.GetSolidHeight(pos, out float height, m_getSolidHeightMargin))
-            pos.y = height + m_spawnYOffset;
-        return pos;
-    }
-
-    private void SpawnBoss(Vector3 position)
-    {
+        // Every altar here has a spawn point (m_spawnAreaOffset is read by the plug-in only).
+        Vector3 position = m_spawnPoints[0].transform.position;
+        if (m_enableSolidHeightCheck && ZoneSystem.instance.GetSolidHeight(position, out float height, m_getSolidHeightMargin))
+            position.y = height + m_spawnYOffset;
         m_spawnBossStartEffects.Create(position, Quaternion.identity);
         StartCoroutine(DelayedSpawnBoss(position));
+        return true;
     }
 
     private IEnumerator DelayedSpawnBoss(Vector3 position)
     {
         if (m_spawnBossDelay > 0f) yield return new WaitForSeconds(m_spawnBossDelay);
-        if (m_bossPrefab != null)
-        {
-            UnityEngine.Object.Instantiate(m_bossPrefab, position, Quaternion.identity);
-            m_spawnBossDoneffects.Create(position, Quaternion.identity);
-        }
+        UnityEngine.Object.Instantiate(m_bossPrefab, position, Quaternion.identity);
     }
 }

@@ -156,24 +156,15 @@ public class ZDOMan
 }
 
 /// <summary>The session object. A server unless started as a client.</summary>
-public class ZNet : MonoBehaviour
+public class ZNet : Singleton<ZNet>
 {
-    public static ZNet instance { get; private set; }
-
     public bool m_isServer = true;
     public bool m_isDedicated;
-    public bool m_netStarted;
-
-    protected void Awake()
-    {
-        instance = this;
-    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start()
     {
-        m_netStarted = true;
-        Debug.Log("ZNet started (" + (m_isServer ? (m_isDedicated ? "dedicated server" : "player-hosted server") : "client") + ", peer " + GetUID() + ")");
+        Debug.Log("ZNet started (" + (m_isServer ? (m_isDedicated ? "dedicated server" : "player-hosted server") : "client") + ", peer " + ZDOMan.GetSessionID() + ")");
     }
 
     private void Update()
@@ -184,17 +175,10 @@ public class ZNet : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Shutdown()
     {
-        m_netStarted = false;
         Debug.Log("ZNet shut down");
     }
 
     public bool IsServer() => m_isServer;
-    public static long GetUID() => ZDOMan.GetSessionID();
-
-    protected void OnDestroy()
-    {
-        if (instance == this) instance = null;
-    }
 }
 
 /// <summary>An object's link to its ZDO, and the RPCs registered on it.</summary>
@@ -305,16 +289,17 @@ public class ZNetView : MonoBehaviour
         {
             PendingRPC call = s_pending[0];
             s_pending.RemoveAt(0);
-            if (call.View == null || !call.View.IsValid() || ZDOMan.instance == null) continue;
-            long saved = ZDOMan.instance.m_sessionID;
-            ZDOMan.instance.m_sessionID = call.View.m_zdo.GetOwner();
+            if (call.View == null || !call.View.IsValid()) continue;
+            ZDOMan man = ZDOMan.instance;
+            long saved = man.m_sessionID;
+            man.m_sessionID = call.View.m_zdo.GetOwner();
             try
             {
                 call.View.HandleRPC(call.Sender, call.Method, call.Args);
             }
             finally
             {
-                if (ZDOMan.instance != null) ZDOMan.instance.m_sessionID = saved;
+                man.m_sessionID = saved;
             }
             handled++;
         }
@@ -344,18 +329,7 @@ public class ZNetView : MonoBehaviour
     }
 
     /// <summary>Destroys the object and its ZDO (raising ZDOMan.m_onZDODestroyed).</summary>
-    public void Destroy()
-    {
-        if (ZNetScene.instance != null)
-        {
-            ZNetScene.instance.Destroy(gameObject);
-            return;
-        }
-        ZDO zdo = m_zdo;
-        ResetZDO();
-        if (zdo != null && ZDOMan.instance != null) ZDOMan.instance.DestroyZDO(zdo);
-        UnityEngine.Object.Destroy(gameObject);
-    }
+    public void Destroy() => ZNetScene.instance.Destroy(gameObject);
 
     internal void ResetZDO()
     {
@@ -371,44 +345,16 @@ public class ZNetView : MonoBehaviour
 }
 
 /// <summary>Named prefabs and the live instance of each ZDO.</summary>
-public class ZNetScene : MonoBehaviour
+public class ZNetScene : Singleton<ZNetScene>
 {
-    public static ZNetScene instance { get; private set; }
-
-    public List<GameObject> m_prefabs = new List<GameObject>();
-    public Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
-
+    private readonly Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
     private readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
 
-    protected void Awake()
-    {
-        instance = this;
-        foreach (GameObject prefab in m_prefabs)
-            if (prefab != null) m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
-    }
-
-    protected void OnDestroy()
-    {
-        if (instance == this) instance = null;
-    }
+    /// <summary>Adds a prefab under its name's hash (the world's content, Jotunn's prefabs).</summary>
+    internal void AddPrefab(GameObject prefab) => m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
 
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
-
-    public GameObject GetPrefab(int hash)
-    {
-        if (m_namedPrefabs.TryGetValue(hash, out GameObject prefab) && prefab != null)
-            return prefab;
-        // Prefabs added to the list after Awake are indexed on first use.
-        foreach (GameObject p in m_prefabs)
-        {
-            if (p != null && p.name.GetStableHashCode() == hash)
-            {
-                m_namedPrefabs[hash] = p;
-                return p;
-            }
-        }
-        return null;
-    }
+    public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out GameObject prefab) ? prefab : null;
 
     internal void AddInstance(ZDO zdo, ZNetView view) => m_instances[zdo] = view;
 

@@ -56,20 +56,8 @@ public class WorldGenerator
     }
 }
 
-public class ZoneSystem : MonoBehaviour
+public class ZoneSystem : Singleton<ZoneSystem>
 {
-    public static ZoneSystem instance { get; private set; }
-
-    protected void Awake()
-    {
-        instance = this;
-    }
-
-    protected void OnDestroy()
-    {
-        if (instance == this) instance = null;
-    }
-
     /// <summary>Flat ground: always found, at y = 0.</summary>
     public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000)
     {
@@ -100,7 +88,6 @@ public static class World
     public const long RemotePeerID = 3;
 
     public static bool Running { get; private set; }
-    public static WorldMode Mode { get; private set; }
 
     /// <summary>The altar of each land biome, at x = band start + 500, z = 0.</summary>
     public static readonly Dictionary<Heightmap.Biome, OfferingBowl> Altars = new Dictionary<Heightmap.Biome, OfferingBowl>();
@@ -115,7 +102,6 @@ public static class World
     {
         if (Running) Stop();
         Running = true;
-        Mode = mode;
         SystemInfo.graphicsDeviceType = mode == WorldMode.Dedicated ? GraphicsDeviceType.Null : GraphicsDeviceType.Direct3D11;
         GameContent.Build();
 
@@ -125,11 +111,7 @@ public static class World
         Make("_ZoneSystem").AddComponent<ZoneSystem>();
 
         ZNetScene scene = Make("_NetScene").AddComponent<ZNetScene>();
-        foreach (GameObject prefab in GameContent.Prefabs)
-        {
-            scene.m_prefabs.Add(prefab);
-            scene.m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
-        }
+        foreach (GameObject prefab in GameContent.Prefabs) scene.AddPrefab(prefab);
 
         ObjectDB db = Make("_ObjectDB").AddComponent<ObjectDB>();
         db.m_items.AddRange(GameContent.Items);
@@ -162,7 +144,7 @@ public static class World
     {
         GameObject go = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), position, Quaternion.identity);
         Player player = go.GetComponent<Player>();
-        if (owner != 0 && player.m_nview.GetZDO() != null) player.m_nview.GetZDO().SetOwner(owner);
+        if (owner != 0) player.m_nview.GetZDO().SetOwner(owner);
         return player;
     }
 
@@ -171,12 +153,11 @@ public static class World
     public static void Stop()
     {
         if (!Running) return;
-        if (ZNet.instance != null) ZNet.instance.Shutdown();
+        ZNet.instance.Shutdown();
         ZNetView.ClearQueuedRPCs();
-        foreach (ZNetView view in Object.FindObjectsOfType<ZNetView>())
-            if (view != null && view.gameObject.activeInHierarchy) Object.DestroyImmediate(view.gameObject);
-        foreach (GameObject go in s_objects)
-            if (go != null) Object.DestroyImmediate(go);
+        // A view already destroyed with its parent is skipped by DestroyImmediate.
+        foreach (ZNetView view in Object.FindObjectsOfType<ZNetView>()) Object.DestroyImmediate(view.gameObject);
+        foreach (GameObject go in s_objects) Object.DestroyImmediate(go);
         s_objects.Clear();
         Altars.Clear();
         Player.m_localPlayer = null;

@@ -5,14 +5,8 @@ namespace BepInEx.Configuration
 {
     public abstract class AcceptableValueBase
     {
-        /// <summary>The type of value this accepts.</summary>
-        public Type ValueType { get; }
-
-        protected AcceptableValueBase(Type valueType) => ValueType = valueType;
-
         /// <summary>The nearest accepted value to <paramref name="value"/>.</summary>
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         /// <summary>The comment line written above the setting in the .cfg file.</summary>
         public abstract string ToDescriptionString();
     }
@@ -22,11 +16,8 @@ namespace BepInEx.Configuration
         public T MinValue { get; }
         public T MaxValue { get; }
 
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
-            if (minValue == null) throw new ArgumentNullException(nameof(minValue));
-            if (maxValue == null) throw new ArgumentNullException(nameof(maxValue));
-            if (maxValue.CompareTo(minValue) < 0) throw new ArgumentException("maxValue is below minValue.", nameof(maxValue));
             MinValue = minValue;
             MaxValue = maxValue;
         }
@@ -37,8 +28,6 @@ namespace BepInEx.Configuration
             if (MaxValue.CompareTo(value) < 0) return MaxValue;
             return value;
         }
-
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
 
         public override string ToDescriptionString() =>
             "# Acceptable value range: From " + TomlText.Write(MinValue, typeof(T)) + " to " + TomlText.Write(MaxValue, typeof(T));

@@ -11,8 +11,8 @@ namespace BepInEx.Configuration
         public Type SettingType { get; }
         public object DefaultValue { get; }
 
-        /// <summary>The value as an object; setting it clamps and may save like Value does.</summary>
-        public abstract object BoxedValue { get; set; }
+        /// <summary>The value as an object.</summary>
+        public abstract object BoxedValue { get; }
 
         protected ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType, object defaultValue, ConfigDescription description)
         {
@@ -20,18 +20,18 @@ namespace BepInEx.Configuration
             Definition = definition;
             SettingType = settingType;
             DefaultValue = defaultValue;
-            Description = description ?? ConfigDescription.Empty;
+            Description = description;
         }
 
         /// <summary>The value the way the .cfg file writes it.</summary>
         public string GetSerializedValue() => TomlText.Write(BoxedValue, SettingType);
 
-        /// <summary>Sets the value from .cfg text; text that does not parse leaves the value alone.</summary>
-        internal bool TrySetSerializedValue(string text, out string error)
+        /// <summary>Sets the value (clamped, not saved) from .cfg text; text that does not parse leaves it alone.</summary>
+        internal bool TryLoad(string text, out string error)
         {
             try
             {
-                BoxedValue = TomlText.Read(text, SettingType);
+                SetClamped(TomlText.Read(text, SettingType));
                 error = null;
                 return true;
             }
@@ -42,7 +42,10 @@ namespace BepInEx.Configuration
             }
         }
 
-        protected object ClampValue(object value) =>
+        /// <summary>Sets the value, clamped by the description's acceptable values; true when it changed.</summary>
+        private protected abstract bool SetClamped(object value);
+
+        private protected object Clamp(object value) =>
             Description.AcceptableValues != null ? Description.AcceptableValues.Clamp(value) : value;
 
         public override string ToString() => Definition + " = " + GetSerializedValue();
@@ -55,27 +58,26 @@ namespace BepInEx.Configuration
         internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription description)
             : base(configFile, definition, typeof(T), defaultValue, description)
         {
-            _value = (T)ClampValue(defaultValue);
+            SetClamped(defaultValue);
         }
-
-        public new T DefaultValue => (T)base.DefaultValue;
 
         public T Value
         {
             get => _value;
             set
             {
-                T clamped = (T)ClampValue(value);
-                if (Equals(_value, clamped)) return;
-                _value = clamped;
-                if (ConfigFile.SaveOnConfigSet) ConfigFile.Save();
+                if (SetClamped(value) && ConfigFile.SaveOnConfigSet) ConfigFile.Save();
             }
         }
 
-        public override object BoxedValue
+        public override object BoxedValue => _value;
+
+        private protected override bool SetClamped(object value)
         {
-            get => Value;
-            set => Value = (T)value;
+            T clamped = (T)Clamp(value);
+            if (Equals(_value, clamped)) return false;
+            _value = clamped;
+            return true;
         }
     }
 }

@@ -9,7 +9,6 @@ namespace BepInEx.Configuration
 {
     public class ConfigFile
     {
-        private readonly object _lock = new object();
         private readonly Dictionary<ConfigDefinition, ConfigEntryBase> _entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
         // Values found in the file that no Bind has claimed yet; they are kept when the file is written.
         private readonly Dictionary<ConfigDefinition, string> _orphans = new Dictionary<ConfigDefinition, string>();
@@ -20,91 +19,56 @@ namespace BepInEx.Configuration
         /// <summary>When true (the default), Bind and every change of an entry's Value write the file at once.</summary>
         public bool SaveOnConfigSet { get; set; } = true;
 
-        public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata = null)
+        internal ConfigFile(string configPath, BepInPlugin ownerMetadata)
         {
-            if (string.IsNullOrEmpty(configPath)) throw new ArgumentNullException(nameof(configPath));
             ConfigFilePath = Path.GetFullPath(configPath);
             _owner = ownerMetadata;
             if (File.Exists(ConfigFilePath)) Read();
-            else if (saveOnInit) Save();
         }
 
         /// <summary>
         /// Binds a setting. A value for it already in the file wins over the default (clamped by the
         /// description's acceptable values); binding the same key again returns the same entry.
         /// </summary>
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
+        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
-            if (!TomlText.CanConvert(typeof(T)))
-                throw new ArgumentException($"Settings of type {typeof(T)} are not supported.");
             var definition = new ConfigDefinition(section, key);
-            if (configDescription?.AcceptableValues != null && !typeof(T).IsAssignableFrom(configDescription.AcceptableValues.ValueType))
-                throw new ArgumentException($"The acceptable values of {definition} are not of type {typeof(T)}.");
+            if (_entries.TryGetValue(definition, out var existing)) return (ConfigEntry<T>)existing;
 
-            lock (_lock)
-            {
-                if (_entries.TryGetValue(definition, out var existing))
-                {
-                    return existing as ConfigEntry<T>
-                        ?? throw new InvalidOperationException($"{definition} is already bound as {existing.SettingType}.");
-                }
+            var entry = new ConfigEntry<T>(this, definition, defaultValue, configDescription);
+            _entries[definition] = entry;
+            if (_orphans.Remove(definition, out string text) && !entry.TryLoad(text, out string error))
+                BepInEx.ConsoleLog.Write("Warning", $"{Path.GetFileName(ConfigFilePath)}: value '{text}' of {definition} is not a {typeof(T).Name} ({error}); the default is used.");
 
-                var entry = new ConfigEntry<T>(this, definition, defaultValue, configDescription);
-                _entries[definition] = entry;
-
-                if (_orphans.TryGetValue(definition, out string text))
-                {
-                    _orphans.Remove(definition);
-                    bool save = SaveOnConfigSet;
-                    SaveOnConfigSet = false;
-                    try
-                    {
-                        if (!entry.TrySetSerializedValue(text, out string error))
-                            BepInEx.ConsoleLog.Write("Warning", $"{Path.GetFileName(ConfigFilePath)}: value '{text}' of {definition} is not a {typeof(T).Name} ({error}); the default is used.");
-                    }
-                    finally { SaveOnConfigSet = save; }
-                }
-
-                if (SaveOnConfigSet) Save();
-                return entry;
-            }
+            if (SaveOnConfigSet) Save();
+            return entry;
         }
-
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
-            Bind(section, key, defaultValue, new ConfigDescription(description));
 
         /// <summary>Writes every bound entry (and values the file had that nothing bound) to the file.</summary>
         public void Save()
         {
-            lock (_lock)
+            var sb = new StringBuilder();
+            sb.AppendLine($"## Settings file was created by plugin {_owner.Name} v{_owner.Version}");
+            sb.AppendLine($"## Plugin GUID: {_owner.GUID}");
+            sb.AppendLine();
+
+            var all = _entries.Select(kv => (def: kv.Key, entry: kv.Value, orphan: (string)null))
+                .Concat(_orphans.Select(kv => (def: kv.Key, entry: (ConfigEntryBase)null, orphan: kv.Value)));
+
+            foreach (var section in all.GroupBy(x => x.def.Section).OrderBy(g => g.Key, StringComparer.Ordinal))
             {
-                var sb = new StringBuilder();
-                if (_owner != null)
+                sb.AppendLine("[" + section.Key + "]");
+                sb.AppendLine();
+                foreach (var item in section.OrderBy(x => x.def.Key, StringComparer.Ordinal))
                 {
-                    sb.AppendLine($"## Settings file was created by plugin {_owner.Name} v{_owner.Version}");
-                    sb.AppendLine($"## Plugin GUID: {_owner.GUID}");
+                    if (item.entry != null) WriteEntry(sb, item.entry);
+                    else sb.AppendLine(item.def.Key + " = " + item.orphan);
                     sb.AppendLine();
                 }
-
-                var all = _entries.Keys.Select(d => (def: d, entry: _entries[d], orphan: (string)null))
-                    .Concat(_orphans.Select(kv => (def: kv.Key, entry: (ConfigEntryBase)null, orphan: kv.Value)));
-
-                foreach (var section in all.GroupBy(x => x.def.Section).OrderBy(g => g.Key, StringComparer.Ordinal))
-                {
-                    sb.AppendLine("[" + section.Key + "]");
-                    sb.AppendLine();
-                    foreach (var item in section.OrderBy(x => x.def.Key, StringComparer.Ordinal))
-                    {
-                        if (item.entry != null) WriteEntry(sb, item.entry);
-                        else sb.AppendLine(item.def.Key + " = " + item.orphan);
-                        sb.AppendLine();
-                    }
-                }
-
-                string dir = Path.GetDirectoryName(ConfigFilePath);
-                if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-                File.WriteAllText(ConfigFilePath, sb.ToString(), new UTF8Encoding(false));
             }
+
+            Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
+            File.WriteAllText(ConfigFilePath, sb.ToString(), new UTF8Encoding(false));
         }
 
         private static void WriteEntry(StringBuilder sb, ConfigEntryBase entry)
@@ -138,10 +102,7 @@ namespace BepInEx.Configuration
                 }
                 int eq = line.IndexOf('=');
                 if (eq <= 0 || section.Length == 0) continue;
-                string key = line.Substring(0, eq).Trim();
-                string value = line.Substring(eq + 1).Trim();
-                try { _orphans[new ConfigDefinition(section, key)] = value; }
-                catch (ArgumentException) { /* a line no Bind could claim */ }
+                _orphans[new ConfigDefinition(section, line.Substring(0, eq).Trim())] = line.Substring(eq + 1).Trim();
             }
         }
     }

@@ -7,9 +7,6 @@ namespace BepInEx.Configuration
 {
     internal static class TomlText
     {
-        public static bool CanConvert(Type type) =>
-            type == typeof(string) || type.IsEnum || typeof(IConvertible).IsAssignableFrom(type);
-
         public static string Write(object value, Type type)
         {
             if (value == null) return string.Empty;
@@ -22,7 +19,6 @@ namespace BepInEx.Configuration
         /// <summary>Throws FormatException (or OverflowException) on text that does not fit the type.</summary>
         public static object Read(string text, Type type)
         {
-            text = text?.Trim() ?? string.Empty;
             if (type == typeof(string)) return Unescape(text);
             if (type.IsEnum) return Enum.Parse(type, text, true);
             if (type == typeof(bool)) return bool.Parse(text);

@@ -16,11 +16,6 @@ namespace Jotunn.Entities
             ItemPrefab = PrefabManager.Instance.CreateClonedPrefab(name, basePrefabName);
             if (ItemPrefab == null) return;
             ItemDrop = ItemPrefab.GetComponent<ItemDrop>();
-            if (ItemDrop == null)
-            {
-                Logger.LogWarning($"CustomItem {name}: base prefab {basePrefabName} has no ItemDrop.");
-                return;
-            }
             ItemDrop.m_itemData.m_dropPrefab = ItemPrefab;
         }
 

@@ -12,27 +12,20 @@ namespace Jotunn.Entities
 
         /// <summary>
         /// Adds (or overwrites) tokens of one language, e.g. "English" or "German". Keys are tokens
-        /// without '$' (a leading '$' is dropped). Throws on a missing language or table.
+        /// without '$' (a leading '$' is dropped).
         /// </summary>
         public void AddTranslation(string language, Dictionary<string, string> tokens)
         {
-            if (string.IsNullOrWhiteSpace(language)) throw new ArgumentException("A language name is needed.", nameof(language));
-            if (tokens == null) throw new ArgumentNullException(nameof(tokens));
             if (!_languages.TryGetValue(language, out var table))
                 _languages[language] = table = new Dictionary<string, string>();
-            foreach (var kv in tokens)
-            {
-                if (string.IsNullOrEmpty(kv.Key)) continue;
-                table[kv.Key.TrimStart('$')] = kv.Value;
-            }
+            foreach (var kv in tokens) table[kv.Key.TrimStart('$')] = kv.Value;
         }
 
-        public bool TryTranslate(string language, string token, out string text)
+        /// <summary>The text of a token (without '$') in a language.</summary>
+        internal bool TryTranslate(string language, string token, out string text)
         {
             text = null;
-            return language != null && token != null
-                && _languages.TryGetValue(language, out var table)
-                && table.TryGetValue(token.TrimStart('$'), out text);
+            return _languages.TryGetValue(language, out var table) && table.TryGetValue(token, out text);
         }
     }
 }

@@ -6,15 +6,11 @@ namespace Jotunn.Entities
     public class CustomPrefab
     {
         public GameObject Prefab { get; }
-        /// <summary>Recorded only: this stand-in has no mock references to fix.</summary>
-        public bool FixReference { get; }
 
+        /// <summary>fixReference is not kept: this stand-in has no mock references to fix.</summary>
         public CustomPrefab(GameObject prefab, bool fixReference)
         {
             Prefab = prefab;
-            FixReference = fixReference;
         }
-
-        public override string ToString() => Prefab != null ? Prefab.name : "(no prefab)";
     }
 }

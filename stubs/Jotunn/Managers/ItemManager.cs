@@ -20,18 +20,13 @@ namespace Jotunn.Managers
         /// <summary>Adds the item prefab to ObjectDB's items and to ZNetScene. False (logged) when it cannot.</summary>
         public bool AddItem(CustomItem customItem)
         {
-            GameObject prefab = customItem?.ItemPrefab;
-            if (prefab == null || customItem.ItemDrop == null)
+            GameObject prefab = customItem.ItemPrefab;
+            if (prefab == null)
             {
-                Logger.LogWarning($"AddItem: {customItem} has no item prefab with an ItemDrop.");
+                Logger.LogWarning("AddItem: the custom item has no prefab.");
                 return false;
             }
             ObjectDB db = ObjectDB.instance;
-            if (db == null)
-            {
-                Logger.LogWarning($"AddItem: {prefab.name} not added, there is no ObjectDB.");
-                return false;
-            }
             if (db.GetItemPrefab(prefab.name) != null)
             {
                 Logger.LogWarning($"AddItem: an item named {prefab.name} is already in ObjectDB.");
@@ -49,19 +44,8 @@ namespace Jotunn.Managers
         /// </summary>
         public bool AddRecipe(CustomRecipe customRecipe)
         {
-            RecipeConfig config = customRecipe?.RecipeConfig;
-            if (config == null)
-            {
-                Logger.LogWarning("AddRecipe: the custom recipe has no config.");
-                return false;
-            }
+            RecipeConfig config = customRecipe.RecipeConfig;
             string recipeName = config.Name ?? "Recipe_" + config.Item;
-            ObjectDB db = ObjectDB.instance;
-            if (db == null)
-            {
-                Logger.LogWarning($"AddRecipe: {recipeName} not added, there is no ObjectDB.");
-                return false;
-            }
 
             ItemDrop item = ComponentOf<ItemDrop>(config.Item);
             if (item == null)
@@ -82,9 +66,8 @@ namespace Jotunn.Managers
             }
 
             var resources = new List<Piece.Requirement>();
-            foreach (RequirementConfig req in config.Requirements ?? new RequirementConfig[0])
+            foreach (RequirementConfig req in config.Requirements)
             {
-                if (req == null) continue;
                 ItemDrop material = ComponentOf<ItemDrop>(req.Item);
                 if (material == null)
                 {
@@ -108,7 +91,7 @@ namespace Jotunn.Managers
             recipe.m_craftingStation = station;
             recipe.m_resources = resources.ToArray();
 
-            db.m_recipes.Add(recipe);
+            ObjectDB.instance.m_recipes.Add(recipe);
             customRecipe.Recipe = recipe;
             _recipes.Add(customRecipe);
             return true;
@@ -118,15 +101,13 @@ namespace Jotunn.Managers
         internal void RegisterAgain()
         {
             ObjectDB db = ObjectDB.instance;
-            if (db == null) return;
             foreach (CustomItem item in _items)
             {
-                if (item.ItemPrefab == null) continue;
                 if (db.GetItemPrefab(item.ItemPrefab.name) == null) db.m_items.Add(item.ItemPrefab);
                 PrefabManager.RegisterToZNetScene(item.ItemPrefab);
             }
             foreach (CustomRecipe recipe in _recipes)
-                if (recipe.Recipe != null && !db.m_recipes.Contains(recipe.Recipe)) db.m_recipes.Add(recipe.Recipe);
+                if (!db.m_recipes.Contains(recipe.Recipe)) db.m_recipes.Add(recipe.Recipe);
         }
 
         private static T ComponentOf<T>(string prefabName) where T : Component

@@ -29,8 +29,7 @@ namespace Jotunn.Managers
         /// </summary>
         internal void InvokeOnVanillaPrefabsAvailable()
         {
-            foreach (CustomPrefab custom in _prefabs.Values)
-                if (custom.Prefab != null) RegisterToZNetScene(custom.Prefab);
+            foreach (CustomPrefab custom in _prefabs.Values) RegisterToZNetScene(custom.Prefab);
             ItemManager.Instance.RegisterAgain();
 
             // The list is taken first: handlers unsubscribe themselves while it runs.
@@ -66,12 +65,7 @@ namespace Jotunn.Managers
         /// <summary>Registers a prefab with the game's ZNetScene (by name and name hash). A second prefab of the same name is refused.</summary>
         public void AddPrefab(CustomPrefab customPrefab)
         {
-            GameObject prefab = customPrefab?.Prefab;
-            if (prefab == null)
-            {
-                Logger.LogWarning("AddPrefab: the custom prefab has no prefab.");
-                return;
-            }
+            GameObject prefab = customPrefab.Prefab;
             if (_prefabs.ContainsKey(prefab.name))
             {
                 Logger.LogWarning($"AddPrefab: a custom prefab named {prefab.name} is already added.");
@@ -85,7 +79,7 @@ namespace Jotunn.Managers
         public GameObject GetPrefab(string name)
         {
             if (string.IsNullOrEmpty(name)) return null;
-            if (_prefabs.TryGetValue(name, out var custom) && custom.Prefab != null) return custom.Prefab;
+            if (_prefabs.TryGetValue(name, out var custom)) return custom.Prefab;
             if (ZNetScene.instance != null)
             {
                 GameObject prefab = ZNetScene.instance.GetPrefab(name);
@@ -113,8 +107,7 @@ namespace Jotunn.Managers
                 Logger.LogDebug($"{prefab.name} is already in ZNetScene.");
                 return;
             }
-            scene.m_prefabs.Add(prefab);
-            scene.m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
+            scene.AddPrefab(prefab);
         }
 
         private GameObject Container
@@ -125,8 +118,6 @@ namespace Jotunn.Managers
                 {
                     _container = new GameObject("JotunnPrefabContainer");
                     _container.SetActive(false);
-                    _container.hideFlags = HideFlags.HideAndDontSave;
-                    Object.DontDestroyOnLoad(_container);
                 }
                 return _container;
             }
