@@ -318,12 +318,12 @@ namespace BlightedHeart
         private static Material[] ResolveMaterials(string[] names, Material[] host)
         {
             if (names == null || names.Length == 0)
-                return host;
+                return (Material[])host.Clone();
             var mats = new Material[names.Length];
             for (int i = 0; i < names.Length; i++)
                 mats[i] = names[i] != null && _materials.TryGetValue(names[i], out Material m)
                     ? m
-                    : (i < host.Length ? host[i] : host[0]);
+                    : (i < host.Length ? host[i] : host.Length > 0 ? host[0] : null);
             return mats;
         }
 
@@ -443,14 +443,15 @@ namespace BlightedHeart
                     n[n0 + i] = (n[a] + n[b]).normalized;
                 }
                 // The one material comes from the submesh of the first kept triangle. It falls
-                // back to slot 0 when nothing was kept or the slot is out of range.
+                // back to slot 0 when nothing was kept or the slot is out of range, and to none
+                // when there are no materials.
                 int usub = tris.Count > 0 ? tris[0].sub : 0;
                 var mesh = new Mesh { name = "BSB_" + p.name };
                 mesh.vertices = v;
                 mesh.normals = n;
                 mesh.uv = u;
                 mesh.SetTriangles(p.subdiv.tris, 0);
-                mats = new[] { usub < mats.Length ? mats[usub] : mats[0] };
+                mats = new[] { usub < mats.Length ? mats[usub] : mats.Length > 0 ? mats[0] : null };
                 mesh.RecalculateNormals();
                 mesh.RecalculateTangents();
                 mesh.RecalculateBounds();
@@ -483,8 +484,9 @@ namespace BlightedHeart
             foreach (KeyValuePair<int, List<int>> kv in byMat)
             {
                 m.SetTriangles(kv.Value, k++);
-                // A source submesh past the end of mats takes the last material.
-                matsOut.Add(kv.Key < mats.Length ? mats[kv.Key] : mats[mats.Length - 1]);
+                // A source submesh past the end of mats takes the last material, or none when
+                // mats is empty.
+                matsOut.Add(kv.Key < mats.Length ? mats[kv.Key] : mats.Length > 0 ? mats[mats.Length - 1] : null);
             }
             mats = matsOut.ToArray();
 
