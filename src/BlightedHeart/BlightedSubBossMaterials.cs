@@ -131,7 +131,7 @@ namespace BlightedHeart
         m = new Material(host);
 
       // For example, "BlightedSB_Wraith" with key "Eye" gives "BSB_Wraith_Eye". The same name keys
-      // the weathered texture cache.
+      // the weathered texture cache, together with the source texture.
       m.name = "BSB_" + kitId.Replace("BlightedSB_", "") + "_" + key;
       m.hideFlags = HideFlags.HideAndDontSave; // shared across every instance
 
@@ -155,8 +155,7 @@ namespace BlightedHeart
       }
       else if (albedo?.Type == JTokenType.String && (string)albedo == "eye_pupil" && src != null)
       {
-        // The cache name holds no kit or source, so the first pupil texture built for a key is
-        // reused for that key in every kit.
+        // Cached by key and source texture, so kits and hosts that share both share the texture.
         m.SetTexture("_MainTex", EyeTexture(src, key + "_pupil", EyeOp.Pupil));
         parts.Add("pupil-darkened albedo");
       }
@@ -242,7 +241,7 @@ namespace BlightedHeart
       return _eyeMaskPx;
     }
 
-    private static readonly Dictionary<string, Texture2D> Textures = new Dictionary<string, Texture2D>();
+    private static readonly Dictionary<(string, Texture), Texture2D> Textures = new Dictionary<(string, Texture), Texture2D>();
 
     // The eye mask applied per pixel to the source albedo, read back at the mask's
     // size. Pupil darkens the albedo by the green channel, Core keeps it where the
@@ -251,7 +250,7 @@ namespace BlightedHeart
 
     private static Texture2D EyeTexture(Texture src, string name, EyeOp op)
     {
-      if (Textures.TryGetValue(name, out var t) && t != null) return t;
+      if (Textures.TryGetValue((name, src), out var t) && t != null) return t;
 
       int em; var em_px = EyeMask(out em);
       var px = ReadBack(src, em, em);
@@ -269,14 +268,14 @@ namespace BlightedHeart
         var o = lin.gamma;
         px[i] = new Color32(B(o.r), B(o.g), B(o.b), 255);
       }
-      return Textures[name] = Make(name, em, em, px);
+      return Textures[(name, src)] = Make(name, em, em, px);
     }
 
     // The source albedo scaled by <pre> per channel, then its saturation scaled by
     // <sat>, keeping the source alpha.
     private static Texture2D Weathered(Texture src, Vector4 pre, float sat, string name)
     {
-      if (Textures.TryGetValue(name, out var t) && t != null) return t;
+      if (Textures.TryGetValue((name, src), out var t) && t != null) return t;
 
       // Clamped at 1024 per side.
       int w = Mathf.Min(src.width, 1024), h = Mathf.Min(src.height, 1024);
@@ -292,7 +291,7 @@ namespace BlightedHeart
         var o = lin.gamma;
         px[i] = new Color32(B(o.r), B(o.g), B(o.b), px[i].a);
       }
-      return Textures[name] = Make(name, w, h, px);
+      return Textures[(name, src)] = Make(name, w, h, px);
     }
 
     /// <summary>
