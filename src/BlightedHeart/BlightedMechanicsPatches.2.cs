@@ -118,14 +118,14 @@ namespace BlightedHeart
 
             if (blightedRecipe == null || blightedRecipe.m_resources == null) return;
 
-            // Add the individual material prefab names of the recipe to the player's known materials
+            // Add the shared item names of the recipe's materials to the player's known materials
             foreach (var req in blightedRecipe.m_resources)
             {
                 if (req.m_resItem != null)
                 {
                     // Marks each upgrade material as known, so the recipe's materials show up once
                     // the item is first picked up.
-                    __instance.m_knownMaterial.Add(req.m_resItem.gameObject.name);
+                    __instance.m_knownMaterial.Add(req.m_resItem.m_itemData.m_shared.m_name);
                 }
             }
         }

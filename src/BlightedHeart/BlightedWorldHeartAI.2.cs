@@ -21,6 +21,7 @@ namespace BlightedHeart
         // ZDO Values
         private static readonly int ZDO_Health = "blighted_health".GetStableHashCode();
         private static readonly int ZDO_MaxHealth = "blighted_max_health".GetStableHashCode();
+        private static readonly int ZDO_Biome = "blighted_biome".GetStableHashCode();
         private static readonly string ZDO_SubBoss1 = "blighted_subboss1";
         private static readonly string ZDO_SubBoss2 = "blighted_subboss2";
 
@@ -117,6 +118,7 @@ namespace BlightedHeart
                 
                 float savedMaxHealth = m_nview.GetZDO().GetFloat(ZDO_MaxHealth, 0f);
                 if (savedMaxHealth > 0) m_maxHealth = savedMaxHealth;
+                CurrentBiome = (Heightmap.Biome)m_nview.GetZDO().GetInt(ZDO_Biome, 0);
             }
             
             // Give all child colliders a damage forwarder so projectile and melee hits route to the AI
@@ -314,6 +316,7 @@ namespace BlightedHeart
         public void Initialize(Heightmap.Biome biome)
         {
             CurrentBiome = biome;
+            if (m_nview != null && m_nview.GetZDO() != null) m_nview.GetZDO().Set(ZDO_Biome, (int)biome);
             if (BlightedConfigManager.BiomeConfigs.TryGetValue(biome, out var cfg))
             {
                 float waveVal = cfg.WaveTimerSeconds != null ? cfg.WaveTimerSeconds.Value : _waveInterval;
