@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
 
@@ -19,9 +20,9 @@ namespace BlightedHeart
 
         internal static string PickGear(Heightmap.Biome biome)
         {
-            System.Collections.Generic.List<string> pool = new System.Collections.Generic.List<string>();
-            if (BlightedItemsManager.BiomeWeaponDrops.TryGetValue(biome, out System.Collections.Generic.List<string> w)) pool.AddRange(w);
-            if (BlightedItemsManager.BiomeArmorDrops.TryGetValue(biome, out System.Collections.Generic.List<string> ar)) pool.AddRange(ar);
+            List<string> pool = new List<string>();
+            if (BlightedItemsManager.BiomeWeaponDrops.TryGetValue(biome, out List<string> w)) pool.AddRange(w);
+            if (BlightedItemsManager.BiomeArmorDrops.TryGetValue(biome, out List<string> ar)) pool.AddRange(ar);
             // Weapons and armour share one pool with equal weight. Returns null when the biome has
             // neither.
             return pool.Count == 0 ? null : pool[Random.Range(0, pool.Count)];
@@ -30,11 +31,11 @@ namespace BlightedHeart
         [HarmonyPatch(typeof(CharacterDrop), "GenerateDropList")]
         public static class NoVanillaDrops
         {
-            public static bool Prefix(CharacterDrop __instance, ref System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<GameObject, int>> __result)
+            public static bool Prefix(CharacterDrop __instance, ref List<KeyValuePair<GameObject, int>> __result)
             {
                 // Summons get an empty drop list. Every other character keeps vanilla drops.
                 if (!IsSummon(__instance.GetComponent<Character>())) return true;
-                __result = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<GameObject, int>>();
+                __result = new List<KeyValuePair<GameObject, int>>();
                 return false;
             }
         }
