@@ -252,23 +252,23 @@ namespace BlightedHeart
     {
       if (Textures.TryGetValue((name, src), out var t) && t != null) return t;
 
-      int em; var em_px = EyeMask(out em);
-      var px = ReadBack(src, em, em);
+      var maskPx = EyeMask(out int maskSize);
+      var px = ReadBack(src, maskSize, maskSize);
       for (int i = 0; i < px.Length; i++)
       {
-        var r = em_px[i].r / 255f; // glowing core
-        var g = em_px[i].g / 255f; // eye disc
+        var r = maskPx[i].r / 255f; // glowing core
+        var g = maskPx[i].g / 255f; // eye disc
 
         // Work in linear light, then back.
         var lin = ((Color)px[i]).linear;
         // A full disc leaves 8% of the linear value, so 0.5 becomes 0.04.
         if (op == EyeOp.Pupil) lin = lin * (1f - 0.92f * g);
         else if (op == EyeOp.Core) lin = lin * r;
-        else { var t_brood = Mathf.Pow(Mathf.Clamp01(r + g), 0.45f); lin = new Color(t_brood, t_brood, t_brood); }
+        else { var grey = Mathf.Pow(Mathf.Clamp01(r + g), 0.45f); lin = new Color(grey, grey, grey); }
         var o = lin.gamma;
         px[i] = new Color32(B(o.r), B(o.g), B(o.b), 255);
       }
-      return Textures[(name, src)] = Make(name, em, em, px);
+      return Textures[(name, src)] = Make(name, maskSize, maskSize, px);
     }
 
     // The source albedo scaled by <pre> per channel, then its saturation scaled by

@@ -140,17 +140,17 @@ namespace BlightedHeart
 
         // THE REPAINT - a per-texel mask.
 
-        private static void Repaint(string kid, JObject k, Material body, Texture mainTex, Texture barkTex,
+        private static void Repaint(string kitId, JObject kit, Material body, Texture mainTex, Texture barkTex,
             out Texture2D albedoTex, out Texture2D emTex, out string note)
         {
-            Color32[] hive = Png(kid + "_hive.png", out int S);
-            Color32[] regions = Png(kid + "_regions.png", out _);
-            Color32[] bark = Png(kid + "_bark.png", out int barkSize);
+            Color32[] hive = Png(kitId + "_hive.png", out int S);
+            Color32[] regions = Png(kitId + "_regions.png", out _);
+            Color32[] bark = Png(kitId + "_bark.png", out int barkSize);
             if (hive == null || regions == null || bark == null) throw new InvalidOperationException("a map is missing");
             // The hive map's width sets S, and every other map is indexed as if it were S*S too.
             int N = S * S;
             int bp = (int)Table()["bark_px"];
-            string formula = (string)k["formula"];
+            string formula = (string)kit["formula"];
 
             Color32[] au = BlightedSubBossMaterials.ReadBack(mainTex, S, S);
             Color32[] bk = BlightedSubBossMaterials.ReadBack(barkTex, 512, 512);
@@ -158,9 +158,9 @@ namespace BlightedHeart
             Vector3[] barkAlb = new Vector3[262144];
             for (int i = 0; i < barkAlb.Length; i++) barkAlb[i] = new Vector3(bk[i].r / 255f, bk[i].g / 255f, bk[i].b / 255f);
 
-            bool[] body_ = new bool[N];
+            bool[] inBody = new bool[N];
             int[] rcol = new int[N];
-            for (int i = 0; i < N; i++) { body_[i] = regions[i].r > 127; rcol[i] = regions[i].b; }
+            for (int i = 0; i < N; i++) { inBody[i] = regions[i].r > 127; rcol[i] = regions[i].b; }
 
             // Each output texel averages an rW-by-rW block of bark-map pixels. For example, a
             // 2048px bark map at S=512 gives 4x4, or 16 samples. barkSize must be a whole multiple
@@ -197,26 +197,26 @@ namespace BlightedHeart
             {
                 pelt[i] = new Vector3(au[i].r / 255f, au[i].g / 255f, au[i].b / 255f);
                 lum[i] = Vector3.Dot(pelt[i], LumW);
-                if (body_[i]) { sLum += lum[i]; sH += (pelt[i].x + pelt[i].y + pelt[i].z) / 3; sS += (coat[i].x + coat[i].y + coat[i].z) / 3; nB++; }
+                if (inBody[i]) { sLum += lum[i]; sH += (pelt[i].x + pelt[i].y + pelt[i].z) / 3; sS += (coat[i].x + coat[i].y + coat[i].z) / 3; nB++; }
             }
             float meanLum = (float)(sLum / Math.Max(nB, 1));
             float meanH = (float)(sH / Math.Max(nB, 1));
             float meanS = (float)(sS / Math.Max(nB, 1));
 
-            Color32[] moss = formula == "A" ? Png(kid + "_moss.png", out _) : null;
-            Color32[] mouth = k["fold_darken"] != null ? Png(kid + "_mouth.png", out _) : null;
-            Vector3 barkTint = V3(k["bark_tint"]);
-            Vector3 sick = V3(k["sick_skin"]);
-            Vector3 root = V3(k["root_colour"]);
-            Vector3 vein = V3(k["vein_albedo"]);
-            float exDark = (float)k["extremity_darken"];
-            float marg = (float)k["infection_margin_darken"];
-            bool capRed = k["head_cap"] != null && (bool)k["head_cap"];
+            Color32[] moss = formula == "A" ? Png(kitId + "_moss.png", out _) : null;
+            Color32[] mouth = kit["fold_darken"] != null ? Png(kitId + "_mouth.png", out _) : null;
+            Vector3 barkTint = V3(kit["bark_tint"]);
+            Vector3 sick = V3(kit["sick_skin"]);
+            Vector3 root = V3(kit["root_colour"]);
+            Vector3 vein = V3(kit["vein_albedo"]);
+            float exDark = (float)kit["extremity_darken"];
+            float marg = (float)kit["infection_margin_darken"];
+            bool capRed = kit["head_cap"] != null && (bool)kit["head_cap"];
 
             Vector3[] dst = new Vector3[N];
             for (int i = 0; i < N; i++)
             {
-                if (!body_[i]) { dst[i] = pelt[i]; continue; }
+                if (!inBody[i]) { dst[i] = pelt[i]; continue; }
                 // Hive channels: r is the coat weight, g the extremity darkening, a the root
                 // weight. Regions channels: r is the body mask, g the moss or halo weight, b the
                 // region id, a the vein weight.
@@ -239,7 +239,7 @@ namespace BlightedHeart
                     Vector3 flesh = sick * Clip(hot, 0f, 2.5f) * (1f - a) + coatField * a;
 
                     float mm = moss[i].r / 255f;
-                    flesh = flesh * (1f - mm) + V3(k["moss_colour"]) * Clip(hot, 0.4f, 1.4f) * mm;
+                    flesh = flesh * (1f - mm) + V3(kit["moss_colour"]) * Clip(hot, 0.4f, 1.4f) * mm;
                     flesh *= 1f - exDark * g;
                     // 4a(1-a) is 0 at a=0 and a=1 and peaks at 1 when a=0.5, so only the
                     // flesh-to-coat border darkens. For example, marg 0.3 gives x0.7 there.
@@ -251,9 +251,9 @@ namespace BlightedHeart
                     if (mouth != null)
                     {
                         float op = mouth[i].r / 255f, gum = mouth[i].g / 255f, ring = mouth[i].b / 255f;
-                        flesh *= 1f - (float)k["fold_darken"] * ring;              // folds are shadow
-                        flesh = flesh * (1 - gum) + V3(k["gum_colour"]) * Clip(hot, 0.5f, 1.6f) * gum;
-                        flesh = flesh * (1 - op) + V3(k["mouth_opening_colour"]) * op;
+                        flesh *= 1f - (float)kit["fold_darken"] * ring;              // folds are shadow
+                        flesh = flesh * (1 - gum) + V3(kit["gum_colour"]) * Clip(hot, 0.5f, 1.6f) * gum;
+                        flesh = flesh * (1 - op) + V3(kit["mouth_opening_colour"]) * op;
                     }
                     c = flesh;
                 }
@@ -261,15 +261,15 @@ namespace BlightedHeart
                 {
                     float hotC = Clip(hot, 0f, 2.5f);
                     Vector3 coatField = Mul(coat[i], barkTint) * (0.45f + 0.55f * Clip(hotC, 0f, 2f));
-                    float sickMix = (float)k["sick_mix"];
+                    float sickMix = (float)kit["sick_mix"];
                     Vector3 flesh;
                     if (formula == "brood")
                         flesh = pelt[i] * (1 - sickMix) + sick * (hotC * meanLum / 0.4f * sickMix);
                     else
                         flesh = pelt[i] * (1 - sickMix) + sick * (hotC * sickMix);
 
-                    if (k["antler_weather"] != null && rcol[i] == 2)
-                        flesh = pelt[i] * 0.45f + V3(k["antler_weather"]) * (hotC * 0.55f * meanH);
+                    if (kit["antler_weather"] != null && rcol[i] == 2)
+                        flesh = pelt[i] * 0.45f + V3(kit["antler_weather"]) * (hotC * 0.55f * meanH);
 
                     c = flesh * (1f - a) + coatField * a;
                     c *= 1f - exDark * g;
@@ -278,8 +278,8 @@ namespace BlightedHeart
                     if (formula == "brood")
                     {
                         if (rcol[i] == 3 || rcol[i] == 4)
-                            c = V3(k["wing_colour"]) * (hotC * meanLum / 0.4f * (0.6f + 0.4f * ((coat[i].x + coat[i].y + coat[i].z) / 3) / Math.Max(1e-6f, meanS)));
-                        if (rcol[i] == 5) c = V3(k["mandible_colour"]) * Clip(hotC, 0f, 1.3f);
+                            c = V3(kit["wing_colour"]) * (hotC * meanLum / 0.4f * (0.6f + 0.4f * ((coat[i].x + coat[i].y + coat[i].z) / 3) / Math.Max(1e-6f, meanS)));
+                        if (rcol[i] == 5) c = V3(kit["mandible_colour"]) * Clip(hotC, 0f, 1.3f);
                     }
 
                     c = c * (1f - infW) + root * infW;
@@ -289,7 +289,7 @@ namespace BlightedHeart
             }
 
             // Dilate the body colours into the unused texels
-            dst = DilateFill(dst, body_, S, 8);
+            dst = DilateFill(dst, inBody, S, 8);
 
             Color32[] outPx = new Color32[N];
             for (int i = 0; i < N; i++)
@@ -299,12 +299,12 @@ namespace BlightedHeart
                 byte oa = formula == "brood" && rcol[i] == 4 ? (byte)0 : au[i].a;
                 outPx[i] = new Color32(B(dst[i].x), B(dst[i].y), B(dst[i].z), oa);
             }
-            albedoTex = Make(kid + "_albedo", S, outPx, false);
+            albedoTex = Make(kitId + "_albedo", S, outPx, false);
 
             // ---------------- EMISSION ----------------
-            Vector3 blight = V3(k["blight_colour"]);
-            float sm = (float)k["strength_in_map"];
-            float ownEm = (float)k["own_emission"];
+            Vector3 blight = V3(kit["blight_colour"]);
+            float sm = (float)kit["strength_in_map"];
+            float ownEm = (float)kit["own_emission"];
             Vector3[] ownGlow = null;
             if (ownEm > 0 && body.HasProperty("_EmissionMap") && body.GetTexture("_EmissionMap") != null)
             {
@@ -313,16 +313,16 @@ namespace BlightedHeart
                 ownGlow = new Vector3[N];
                 for (int i = 0; i < N; i++)
                 {
-                    Color lin = ((Color32)em[i]);
+                    Color lin = em[i];
                     // The emission map arrives as sRGB bytes and is converted to linear before
                     // being scaled by the HDR emission colour, to match the linear texture made
                     // below.
-                    lin = ((Color)lin).linear;
+                    lin = lin.linear;
                     ownGlow[i] = new Vector3(lin.r * ec.x, lin.g * ec.y, lin.b * ec.z);
                 }
             }
             Color32[] emPx = new Color32[N];
-            Vector3 halo = formula == "brood" ? V3(k["halo_colour"]) : Vector3.zero;
+            Vector3 halo = formula == "brood" ? V3(kit["halo_colour"]) : Vector3.zero;
             for (int i = 0; i < N; i++)
             {
                 Vector3 e = blight * (Clip(hive[i].b / 255f, 0f, 1f) * sm);
@@ -334,7 +334,7 @@ namespace BlightedHeart
                 // comes from _EmissionColor in Apply.
                 emPx[i] = new Color32(B(e.x), B(e.y), B(e.z), 255);
             }
-            emTex = Make(kid + "_emission", S, emPx, true);
+            emTex = Make(kitId + "_emission", S, emPx, true);
 
             note = $"{S}px, formula {formula}, bark {barkSize}px ({rW}x{rW} sub-samples), {nB} covered texels, mean luminance {meanLum:0.000}" +
                    (ownGlow != null ? $", own glow x{ownEm}" : "");
