@@ -38,7 +38,7 @@ namespace BlightedHeart
                 // vanilla.
                 if (item.m_stack < requiredAmount)
                 {
-                    user.Message(MessageHud.MessageType.Center, BlightedText.L("$bwh_msg_need_offering", requiredAmount.ToString(), BlightedText.L(item.m_shared.m_name)));
+                    user.Message(MessageHud.MessageType.Center, BlightedText.L(BlightedText.MsgNeedOffering, requiredAmount.ToString(), BlightedText.L(item.m_shared.m_name)));
                     __result = true;
                     return false; // Skip original/vanilla UseItem
                 }
@@ -47,7 +47,7 @@ namespace BlightedHeart
                 user.GetInventory().RemoveItem(item, requiredAmount);
 
                 // Announce
-                user.Message(MessageHud.MessageType.Center, "$bwh_msg_awakens");
+                user.Message(MessageHud.MessageType.Center, BlightedText.MsgAwakens);
 
                 // Spawn boss
                 SpawnBlightedHeart(__instance, user);

@@ -80,7 +80,7 @@ namespace BlightedHeart
             foreach (var w in weapons)
             {
                 // Serpent variant
-                var serpent = CreateWeaponVariant(biome, w, "Serpent", "$bwh_suffix_serpent", "$bwh_effect_weapon_serpent", scale,
+                var serpent = CreateWeaponVariant(biome, w, "Serpent", BlightedText.SuffixSerpent, BlightedText.EffectWeaponSerpent, scale,
                     shared =>
                     {
                         // This is added on top of the 5% physical bump already applied. A scale of
@@ -91,7 +91,7 @@ namespace BlightedHeart
                     BiomeWeaponDrops[biome].Add(serpent);
 
                 // Wraith variant
-                var wraith = CreateWeaponVariant(biome, w, "Wraith", "$bwh_suffix_wraith", "$bwh_effect_weapon_wraith", scale,
+                var wraith = CreateWeaponVariant(biome, w, "Wraith", BlightedText.SuffixWraith, BlightedText.EffectWeaponWraith, scale,
                     shared =>
                     {
                         shared.m_damages.m_spirit += 10f * scale;
@@ -100,7 +100,7 @@ namespace BlightedHeart
                     BiomeWeaponDrops[biome].Add(wraith);
 
                 // Blight variant
-                var blight = CreateWeaponVariant(biome, w, "Blight", "$bwh_suffix_blight", "$bwh_effect_weapon_blight", scale,
+                var blight = CreateWeaponVariant(biome, w, "Blight", BlightedText.SuffixBlight, BlightedText.EffectWeaponBlight, scale,
                     shared =>
                     {
                         shared.m_damages.m_poison += 5f * scale;
@@ -118,7 +118,7 @@ namespace BlightedHeart
             foreach (var a in armors)
             {
                 // Bastion variant
-                var bastion = CreateArmorVariant(biome, a, "Bastion", "$bwh_suffix_bastion", "$bwh_effect_armor_bastion", scale,
+                var bastion = CreateArmorVariant(biome, a, "Bastion", BlightedText.SuffixBastion, BlightedText.EffectArmorBastion, scale,
                     shared =>
                     {
                         // This also compounds with the base 5%: at scale 1, 1.05 × 1.1 = 1.155.
@@ -130,7 +130,7 @@ namespace BlightedHeart
                     BiomeArmorDrops[biome].Add(bastion);
 
                 // Serpent variant
-                var serpent = CreateArmorVariant(biome, a, "Serpent", "$bwh_suffix_serpent", "$bwh_effect_armor_serpent", scale,
+                var serpent = CreateArmorVariant(biome, a, "Serpent", BlightedText.SuffixSerpent, BlightedText.EffectArmorSerpent, scale,
                     shared =>
                     {
                         // The modifier list may be null on the clone, and entries are appended to
@@ -147,7 +147,7 @@ namespace BlightedHeart
                     BiomeArmorDrops[biome].Add(serpent);
 
                 // Wraith variant
-                var wraith = CreateArmorVariant(biome, a, "Wraith", "$bwh_suffix_wraith", "$bwh_effect_armor_wraith", scale,
+                var wraith = CreateArmorVariant(biome, a, "Wraith", BlightedText.SuffixWraith, BlightedText.EffectArmorWraith, scale,
                     shared =>
                     {
                         if (shared.m_damageModifiers == null)
@@ -162,7 +162,7 @@ namespace BlightedHeart
                     BiomeArmorDrops[biome].Add(wraith);
 
                 // Blight variant
-                var blight = CreateArmorVariant(biome, a, "Blight", "$bwh_suffix_blight", "$bwh_effect_armor_blight", scale,
+                var blight = CreateArmorVariant(biome, a, "Blight", BlightedText.SuffixBlight, BlightedText.EffectArmorBlight, scale,
                     shared =>
                     {
                         // This compounds with the base armour bump: 1.05 × 1.05 = 1.1025 at scale
@@ -240,7 +240,7 @@ namespace BlightedHeart
             int resolvedCount = 0;
             int failCount = 0;
             int wackyQueuedCount = 0;
-            int untouchedCount = 0;
+            int syncedYamlCount = 0;
 
             // With WackyDB installed, recipes defined by its YAML files are left alone.
             bool wackyDbInstalled = BlightedHeartPlugin.IsWackyDBInstalled;
@@ -274,7 +274,7 @@ namespace BlightedHeart
                     if (_deferredRecipeBiomes.TryGetValue(blightedName, out var biomeForProof)
                         && !IsUntouchedTrophyOnlyRecipe(blightedRecipe, biomeForProof))
                     {
-                        untouchedCount++;
+                        syncedYamlCount++;
                         continue;
                     }
                 }
@@ -336,7 +336,7 @@ namespace BlightedHeart
             if (wackyDbInstalled)
             {
                 Jotunn.Logger.LogInfo($"Resolved vanilla recipe materials for {resolvedCount} blighted items " +
-                    $"({failCount} could not be resolved, {wackyQueuedCount} left to WackyDB YAML on disk, {untouchedCount} left to WackyDB server-synced YAML).");
+                    $"({failCount} could not be resolved, {wackyQueuedCount} left to WackyDB YAML on disk, {syncedYamlCount} left to WackyDB server-synced YAML).");
             }
             else
             {
@@ -558,7 +558,7 @@ namespace BlightedHeart
         {
             // Remember the old plain-text name before switching to localization tokens.
             _legacyNames[prefabName] = "Blighted " + shared.m_name + " " + BlightedText.Wire(suffixToken);
-            shared.m_name = "$bwh_item_blighted " + shared.m_name + " " + suffixToken;
+            shared.m_name = BlightedText.ItemPrefix + " " + shared.m_name + " " + suffixToken;
             // Effect line on top, in yellow.
             shared.m_description = "<color=yellow>" + effectToken + "</color>\n" + shared.m_description;
         }

@@ -251,7 +251,7 @@ namespace BlightedHeart
                 
                 // The colour is set every frame, so it follows any change of CurrentBiome.
                 _mainBossFill.color = GetBiomeColor(_activeHeart.CurrentBiome);
-                _mainBossName.text = BlightedText.L("$bwh_heart_name");
+                _mainBossName.text = BlightedText.L(BlightedText.HeartName);
                 UpdateFill(_mainBossFill, h, maxH);
             }
             else
@@ -352,11 +352,11 @@ namespace BlightedHeart
         {
             // A null or empty name still gets the blighted prefix, wrapped around the unknown
             // label.
-            if (string.IsNullOrEmpty(rawName)) return BlightedText.L("$bwh_hud_blighted", BlightedText.L("$bwh_hud_unknown"));
+            if (string.IsNullOrEmpty(rawName)) return BlightedText.L(BlightedText.HudBlighted, BlightedText.L(BlightedText.HudUnknown));
             // Names that already start with "Blighted" are returned unlocalised so the prefix is
             // not added twice.
             if (rawName.StartsWith("Blighted")) return rawName; // Already prefixed
-            return BlightedText.L("$bwh_hud_blighted", BlightedText.L(rawName));
+            return BlightedText.L(BlightedText.HudBlighted, BlightedText.L(rawName));
         }
 
         private Color GetBiomeColor(Heightmap.Biome biome)

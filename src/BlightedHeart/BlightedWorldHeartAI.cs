@@ -238,7 +238,7 @@ namespace BlightedHeart
 
         if (Player.m_localPlayer != null)
         {
-            Player.MessageAllInRange(transform.position, 200f, MessageHud.MessageType.Center, BlightedText.Wire("$bwh_msg_purified"), null);
+            Player.MessageAllInRange(transform.position, 200f, MessageHud.MessageType.Center, BlightedText.Wire(BlightedText.MsgPurified), null);
         }
 
         if (m_nview != null && m_nview.IsOwner())
@@ -503,7 +503,7 @@ namespace BlightedHeart
         // The wave is announced only when at least one creature actually spawned.
         if (spawnedHere > 0 && BlightedConfigManager.EnableWaveAnnouncement.Value)
         {
-            Player.MessageAllInRange(transform.position, 100f, BlightedConfigManager.WaveAnnouncementLocation.Value, BlightedText.Wire("$bwh_msg_wave"), null);
+            Player.MessageAllInRange(transform.position, 100f, BlightedConfigManager.WaveAnnouncementLocation.Value, BlightedText.Wire(BlightedText.MsgWave), null);
         }
     }
 

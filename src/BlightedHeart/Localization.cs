@@ -80,8 +80,8 @@ namespace BlightedHeart
         /// </summary>
         public static readonly Dictionary<string, string> WireToToken = new Dictionary<string, string>
         {
-            { English["bwh_msg_purified"], "$" + "bwh_msg_purified" },
-            { English["bwh_msg_wave"], "$" + "bwh_msg_wave" },
+            { English["bwh_msg_purified"], MsgPurified },
+            { English["bwh_msg_wave"], MsgWave },
         };
 
         /// <summary>The wire text for a token ($bwh_msg_wave → English value).</summary>
@@ -172,8 +172,7 @@ namespace BlightedHeart
             {
                 try
                 {
-                    string language = lang.Key;
-                    localization.AddTranslation(language, lang.Value);
+                    localization.AddTranslation(lang.Key, lang.Value);
                     Loaded[lang.Key] = lang.Value.Count;
                 }
                 catch (Exception ex)
