@@ -6,7 +6,7 @@ using Xunit;
 
 namespace BlightedHeart.Tests
 {
-    /// <summary>Jobs 1 to 3: what loading the plug-in and booting the world set up.</summary>
+    /// <summary>What loading the plug-in and booting the world set up.</summary>
     [Collection("game")]
     public class LoadTests
     {
@@ -16,7 +16,7 @@ namespace BlightedHeart.Tests
         private string ConfigText() => File.ReadAllText(Path.Combine(_game.ConfigDir, "weldevex.blightedworldheart.cfg"));
 
         [Fact]
-        public void Job1_ConfigFileHoldsEverySettingAndSavesOnSet()
+        public void ConfigFileHoldsEverySettingAndSavesOnSet()
         {
             string cfg = ConfigText();
             foreach (string key in new[] { "Debug Mode", "Enable Wave Announcement", "Wave Announcement Location", "Magic Damage Multiplier",
@@ -45,7 +45,7 @@ namespace BlightedHeart.Tests
         }
 
         [Fact]
-        public void Job2_HeartPrefabIsRegisteredWithItsAiAndTheHudManagerExists()
+        public void HeartPrefabIsRegisteredWithItsAiAndTheHudManagerExists()
         {
             GameObject heart = ZNetScene.instance.GetPrefab("BlightedWorldHeart");
             Assert.NotNull(heart);
@@ -57,7 +57,7 @@ namespace BlightedHeart.Tests
         }
 
         [Fact]
-        public void Job3_BlightedVariantsCarryTheirStatsNamesRecipesAndDrops()
+        public void BlightedVariantsCarryTheirStatsNamesRecipesAndDrops()
         {
             const float scale = 1.5f;
             var club = ObjectDB.instance.GetItemPrefab("Club").GetComponent<ItemDrop>().m_itemData.m_shared;

@@ -9,7 +9,7 @@ using Object = UnityEngine.Object;
 namespace BlightedHeart.Tests
 {
     /// <summary>
-    /// Jobs 6 to 13 (the raid) as the game drives them: a player offers at an altar, time passes
+    /// The raid as the game drives them: a player offers at an altar, time passes
     /// in frames, hits come through IDestructible.Damage and Character.Damage, creatures die
     /// through OnDeath. Each test removes every networked object it brought into the world.
     /// </summary>
@@ -39,7 +39,7 @@ namespace BlightedHeart.Tests
             }
         }
 
-        // ---- job 6: summon ---------------------------------------------------------------
+        // ---- summon -----------------------------------------------------------------------------
 
         [Fact]
         public void Summon_EnoughOfferings_AwakenTheHeartAtTheSpawnPointAfterTheDelay()
@@ -87,7 +87,7 @@ namespace BlightedHeart.Tests
             Assert.Empty(Object.FindObjectsOfType<BlightedWorldHeartAI>());
         }
 
-        // ---- job 7: Heart combat -----------------------------------------------------------
+        // ---- Heart combat -----------------------------------------------------------------------
 
         [Fact]
         public void HeartCombat_PlayerHitsTakeHealth_AReloadKeepsIt_AtZeroItDropsGearAndIsPurified()
@@ -188,7 +188,7 @@ namespace BlightedHeart.Tests
             Assert.Equal(3 + 2, GearOnGround(Meadows));
         }
 
-        // ---- job 8: waves ----------------------------------------------------------------
+        // ---- waves ------------------------------------------------------------------------------
 
         [Fact]
         public void Waves_ASecondAfterTheSpawn_TheBiomesCapOfCreaturesComesForTheClosestPlayer()
@@ -237,7 +237,7 @@ namespace BlightedHeart.Tests
             Assert.Equal(5, now.Intersect(first).Count());
         }
 
-        // ---- job 9: sub-bosses -----------------------------------------------------------
+        // ---- sub-bosses -------------------------------------------------------------------------
 
         [Fact]
         public void SubBoss_AtHalfHealth_OneRegisteredSubBossComes_AndNotAgainAfterAReload()
@@ -271,7 +271,7 @@ namespace BlightedHeart.Tests
             Assert.Equal(heart.m_subBoss2.GetZDOID(), heart.m_nview.GetZDO().GetZDOID("blighted_subboss2"));
         }
 
-        // ---- job 10: sub-boss rules --------------------------------------------------------
+        // ---- sub-boss rules ---------------------------------------------------------------------
 
         [Fact]
         public void SubBossDamage_FireIsScaledByTheMagicMultiplier_SlashIsNot()
@@ -340,7 +340,7 @@ namespace BlightedHeart.Tests
             Assert.Single(Object.FindObjectsOfType<ItemDrop>(), d => d.name == "TrophyBoar(Clone)");
         }
 
-        // ---- job 11: faction -------------------------------------------------------------
+        // ---- faction ----------------------------------------------------------------------------
 
         [Fact]
         public void Faction_SummonsAreBlightedMonstersUnlessTamed_AndKeepItAfterAReload()
@@ -393,7 +393,7 @@ namespace BlightedHeart.Tests
             }
         }
 
-        // ---- job 12: HUD -------------------------------------------------------------------
+        // ---- HUD --------------------------------------------------------------------------------
 
         [Fact]
         public void Hud_NearTheHeart_ShowsItsBarAndOneForEachLivingSubBoss_HidesBeyond100m()
@@ -455,7 +455,7 @@ namespace BlightedHeart.Tests
             Assert.False(Bar("SubBoss1Bar").parent.gameObject.activeSelf);
         }
 
-        // ---- job 13: look ----------------------------------------------------------------
+        // ---- look -------------------------------------------------------------------------------
 
         [Fact]
         public void Look_AStampedSubBossTakesItsBiomeTintOnce_ParticlesExcepted()
@@ -491,7 +491,7 @@ namespace BlightedHeart.Tests
             }
         }
 
-        // ---- helpers -----------------------------------------------------------------------
+        // ---- helpers ----------------------------------------------------------------------------
 
         private static Player Me => Player.m_localPlayer;
 

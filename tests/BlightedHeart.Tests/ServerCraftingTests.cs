@@ -12,8 +12,7 @@ using Xunit;
 
 namespace BlightedHeart.Tests
 {
-    /// <summary>Issue 5, jobs 14 to 16 and the message half of job 5: stats and export, recipe
-    /// merge, crafting rules, message localization.</summary>
+    /// <summary>Stats and export, recipe merge, crafting rules, message localization.</summary>
     [Collection("game")]
     public class ServerCraftingTests
     {
@@ -112,10 +111,10 @@ namespace BlightedHeart.Tests
             }
         }
 
-        // ---- job 14: stats and export ----------------------------------------------------
+        // ---- stats and export -------------------------------------------------------------------
 
         [Fact]
-        public void Job14_ServerExportsLiveHeartsAndHistoryEvery15sUntilShutdown() => KeepingStats(_ =>
+        public void ServerExportsLiveHeartsAndHistoryEvery15sUntilShutdown() => KeepingStats(_ =>
         {
             try
             {
@@ -164,7 +163,7 @@ namespace BlightedHeart.Tests
         });
 
         [Fact]
-        public void Job14_ClientOrExportOffWritesAndCountsNothing()
+        public void ClientOrExportOffWritesAndCountsNothing()
         {
             try
             {
@@ -218,10 +217,10 @@ namespace BlightedHeart.Tests
             Assert.Contains("could not read stats.json", Capture(() => Assert.Empty(BlightedHeartStats.Records)));
         });
 
-        // ---- job 15: recipes -------------------------------------------------------------
+        // ---- recipes ----------------------------------------------------------------------------
 
         [Fact]
-        public void Job15_SpawnMergedBaseMaterialsOnceAndLeftTheYamlRecipeAlone()
+        public void SpawnMergedBaseMaterialsOnceAndLeftTheYamlRecipeAlone()
         {
             // Club's vanilla recipe: Wood 4 (+2), LeatherScraps 2 (+1), RefinedEitr as upgrader (gate off).
             Recipe club = R("BlightedMeadows_Club_Serpent");
@@ -356,10 +355,10 @@ namespace BlightedHeart.Tests
                 Assert.False(WackyDbCompat.HasRecipeYaml(name), name);
         }
 
-        // ---- job 16: crafting rules ------------------------------------------------------
+        // ---- crafting rules ---------------------------------------------------------------------
 
         [Fact]
-        public void Job16_CraftTabHidesBlightedRecipesFreeAtLevel1()
+        public void CraftTabHidesBlightedRecipesFreeAtLevel1()
         {
             Player p = Player.m_localPlayer;
             Recipe serpent = R("BlightedMeadows_Club_Serpent"), wraith = R("BlightedMeadows_Club_Wraith"), blight = R("BlightedMeadows_Club_Blight"), club = R("Club");
@@ -401,7 +400,7 @@ namespace BlightedHeart.Tests
         }
 
         [Fact]
-        public void Job16_LearningBlightedRecipesAndItems()
+        public void LearningBlightedRecipesAndItems()
         {
             Player p = Player.m_localPlayer;
             var recipes = new HashSet<string>(p.m_knownRecipes);
@@ -442,10 +441,10 @@ namespace BlightedHeart.Tests
             }
         }
 
-        // ---- job 5: messages -------------------------------------------------------------
+        // ---- messages ---------------------------------------------------------------------------
 
         [Fact]
-        public void Job5_WireSentencesReachEachPlayersHudInTheirLanguage()
+        public void WireSentencesReachEachPlayersHudInTheirLanguage()
         {
             Player p = Player.m_localPlayer;
             var jotunn = LocalizationManager.Instance.GetLocalization();

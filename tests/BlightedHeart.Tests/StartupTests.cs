@@ -8,7 +8,7 @@ using Xunit;
 
 namespace BlightedHeart.Tests
 {
-    /// <summary>Jobs 4, 5 and 17: the parts Awake and the vanilla-prefab moment start.</summary>
+    /// <summary>The parts Awake and the vanilla-prefab moment start.</summary>
     [Collection("game")]
     public class StartupTests
     {
@@ -16,7 +16,7 @@ namespace BlightedHeart.Tests
         public StartupTests(GameFixture game) { _game = game; }
 
         [Fact]
-        public void Job4_SubBossPrefabsAreStrippedClonesWithTheirLook()
+        public void SubBossPrefabsAreStrippedClonesWithTheirLook()
         {
             foreach (BlightedSubBosses.Def def in BlightedSubBosses.All)
             {
@@ -35,7 +35,7 @@ namespace BlightedHeart.Tests
         }
 
         [Fact]
-        public void Job4_PickForAnswersRegisteredIdsOfTheBiomePool()
+        public void PickForAnswersRegisteredIdsOfTheBiomePool()
         {
             for (int i = 0; i < 20; i++)
             {
@@ -46,7 +46,7 @@ namespace BlightedHeart.Tests
         }
 
         [Fact]
-        public void Job5_TemplateOverridesAndLocalizedText()
+        public void TemplateOverridesAndLocalizedText()
         {
             string template = Path.Combine(_game.ConfigDir, "BlightedHeart", "Translations", "TEMPLATE-English.json");
             JObject json = JObject.Parse(File.ReadAllText(template));
@@ -72,7 +72,7 @@ namespace BlightedHeart.Tests
         }
 
         [Fact]
-        public void Job17_PluginLookupFindsByGuidAndDrivesWackyDbMode()
+        public void PluginLookupFindsByGuidAndDrivesWackyDbMode()
         {
             Assert.True(PluginLookup.TryFind("COM.JOTUNN.Jotunn", out BepInEx.PluginInfo info));
             Assert.Equal("com.jotunn.jotunn", info.Metadata.GUID);
